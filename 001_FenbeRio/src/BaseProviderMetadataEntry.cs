@@ -27,7 +27,7 @@ namespace FenbeRio
 
         #region Properties
 
-        public long LastModifiedTime 
+        public long Lmt
         {
             get { return _Lmt; }
             protected set { _Lmt = value; }

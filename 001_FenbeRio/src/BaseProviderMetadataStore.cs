@@ -41,6 +41,7 @@ namespace FenbeRio
             // and the open below always has a file to open.
             if (!File.Exists(StoreName))
             {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(StoreName)));
                 SqlCeEngine engine = new SqlCeEngine(ConnectionString);
                 engine.CreateDatabase();
             }
@@ -78,9 +79,9 @@ namespace FenbeRio
         private bool DoesTableExist()
         {
             SqlCeCommand tableExistCommand = new SqlCeCommand();
-            // ExecuteScalar returns null when no row matches, which is the only case treated as
-            // "table missing".
-            tableExistCommand.CommandText = @"SELECT * FROM TableList WHERE TableName='FolderStorageDatabase'";
+            // ExecuteScalar returns null when the store holds no table yet, which is the only case
+            // treated as "table missing".
+            tableExistCommand.CommandText = @"SELECT * FROM INFORMATION_SCHEMA.TABLES";
             tableExistCommand.Connection = localMetadataConnection;
 
             object data = tableExistCommand.ExecuteScalar();

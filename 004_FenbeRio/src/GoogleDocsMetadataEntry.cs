@@ -1,9 +1,5 @@
 using System;
 using System.IO;
-using BaseSyncEngine;
-using Google.GData.Client;
-using Google.GData.Documents;
-using Google.GData.Extensions;
 
 namespace FenbeRio
 {

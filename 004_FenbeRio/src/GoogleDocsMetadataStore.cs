@@ -70,10 +70,10 @@ namespace FenbeRio
 				(long)reader["Length"],
 				(Boolean)reader["IsFolder"],
 				(Boolean)reader["IsShared"],
-				(Boolean)reader["IsChanged"],
+				(Boolean)reader["IsDeleted"],
 				(Boolean)reader["OnServer"],
-				(String)reader["IsMoved"], 
-				(Boolean)reader["IsDeleted"]));
+				reader["ClientPath"] as String, 
+				(Boolean)reader["IsMoved"]));
 			}
 		}
 		/// <summary>
@@ -130,10 +130,10 @@ namespace FenbeRio
 					(long)reader["Length"],
 					(Boolean)reader["IsFolder"],
 					(Boolean)reader["IsShared"],
-					(Boolean)reader["IsChanged"],
+					(Boolean)reader["IsDeleted"],
 					(Boolean)reader["OnServer"],
-					(String)reader["IsMoved"], 
-					(Boolean)reader["IsDeleted"]);
+					reader["ClientPath"] as String, 
+					(Boolean)reader["IsMoved"]);
 				}
 				return newEntry;
 			}
@@ -182,7 +182,7 @@ namespace FenbeRio
 			string fileName, bool isFolder, string type, long length, bool isShared, bool isChanged, bool onServer, string clientPath)
 		{
 			String commandText = @"INSERT INTO BackupTable VALUES
-			(@ResourceID,@ParentID,@LMT,@FileName,@IsFolder,@Type,@Length,@IsShared,@IsChanged,@OnServer,@ClientPath,@IsDeleted,@IsMoved)";
+			(@ResourceID,@ParentID,@LMT,@FileName,@IsFolder,@Type,@Length,@IsShared,@IsChanged,@OnServer,@ClientPath,@IsDeleted,@IsMoved,NULL)";
 			SqlCeCommand command = new SqlCeCommand();
 			command.CommandText = commandText;
 			command.Parameters.Add("@ResourceID", resourceId);
@@ -382,7 +382,7 @@ namespace FenbeRio
 					(String)reader["FileName"],
 					storageProvider,
 					(long)reader["LMT"],
-                    (Boolean)reader["OnServer"]);
+                    (Boolean)reader["IsShared"]);
 					folders.Add(newFolder);
 				}
 				else
@@ -472,16 +472,16 @@ namespace FenbeRio
 			Category category = JoukuuUtility.GetCategory("." + mimetype);
 			switch (category)
 			{
-				case Category.Documents:
+				case Category.Document:
 					categoryID = CategoryObjects.Document.Id;
 					break;
-				case Category.Images:
+				case Category.Image:
 					categoryID = CategoryObjects.Image.Id;
 					break;
 				case Category.Music:
 					categoryID = CategoryObjects.Music.Id;
 					break;
-				case Category.Videos:
+				case Category.Video:
 					categoryID = CategoryObjects.Video.Id;
 					break;
 				default:
@@ -553,7 +553,7 @@ namespace FenbeRio
 				(String)reader["FileName"],
 				storageProvider,
 				(long)reader["LMT"],
-                (Boolean)reader["OnServer"]);
+                (Boolean)reader["IsShared"]);
 				return newFolder;
 			}
 			return null;
@@ -640,7 +640,7 @@ namespace FenbeRio
 					(String)reader["FileName"],
 					storageProvider,
 					(long)reader["LMT"],
-                    (Boolean)reader["OnServer"]);
+                    (Boolean)reader["IsShared"]);
 					layerSyncFolders.Add(newFolder);
 				}
 				return layerSyncFolders;
@@ -672,7 +672,7 @@ namespace FenbeRio
 					(String)reader["FileName"],
 					storageProvider,
 					(long)reader["LMT"],
-                    (Boolean)reader["OnServer"]);
+                    (Boolean)reader["IsShared"]);
 					folderList.Add(newFolder);
 				}
 				return folderList;
@@ -775,7 +775,7 @@ namespace FenbeRio
 						reader["FileName"].ToString(),
 						storageProvider,
 						(long)reader["LMT"],
-                        (Boolean)reader["OnServer"]);
+                        (Boolean)reader["IsShared"]);
 						children.Add(newFolder);
 						//Recursive
 						GetChildrenOf(ref children, reader["ResourceID"].ToString());
@@ -810,10 +810,10 @@ namespace FenbeRio
 				(long)reader["Length"],
 				(Boolean)reader["IsFolder"],
 				(Boolean)reader["IsShared"],
-				(Boolean)reader["IsChanged"],
+				(Boolean)reader["IsDeleted"],
 				(Boolean)reader["OnServer"],
-				(String)reader["IsMoved"],
-				(Boolean)reader["IsDeleted"]);
+				reader["ClientPath"] as String,
+				(Boolean)reader["IsMoved"]);
 				changedEntrylist.Add(newEntry);
 			}
 			return changedEntrylist;
@@ -847,7 +847,7 @@ namespace FenbeRio
 					(String)reader["FileName"],
 					storageProvider,
 					(long)reader["LMT"],
-					(Boolean)reader["OnServer"]);
+					(Boolean)reader["IsShared"]);
 					// With a parent folder given, each hit is kept only if walking up its ParentID
 					// chain reaches that folder.
 					if (parentFolder == null || IsChildOf(searchFolder, parentGoogleFolder.ResourceId))

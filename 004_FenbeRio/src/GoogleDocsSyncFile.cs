@@ -1,4 +1,3 @@
-using JoukuuUtility;
 using System;
 
 namespace FenbeRio

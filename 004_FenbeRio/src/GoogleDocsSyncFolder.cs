@@ -1,9 +1,5 @@
 namespace FenbeRio
 {
-    using Google.GData.Client;
-    using Google.GData.Documents;
-    using JoukuuUtility;
-
     public class GoogleDocsSyncFolder : SyncFolder
     {
         /// <summary>

@@ -1,4 +1,3 @@
-using FenbeRio.Recorder;
 using System.Data.SqlServerCe;
 
 namespace FenbeRio
@@ -43,6 +42,16 @@ namespace FenbeRio
         UploadDelete,
         UploadRename,
         UploadMove,
-        Login
+        Login,
+        GetProviderMetadata,
+        Insert,
+        Download,
+        Update,
+        Delete,
+        Move,
+        Initialization,
+        Create,
+        InternalIOExceptionError,
+        Server
     }
 }

@@ -1,5 +1,3 @@
-using FenbeRio.Recorder;
-
 namespace FenbeRio
 {
     /// <summary>
