@@ -131,9 +131,8 @@ namespace FenbeRio
 
             try
             {
-                // OpenWrite does not truncate, so writing over a longer existing file leaves its
-                // trailing bytes.
-                using (Stream outputStream = File.OpenWrite(absolutePath))
+                // Create truncates, so writing over a longer existing file leaves no trailing bytes.
+                using (Stream outputStream = File.Create(absolutePath))
                 {
                     // The file stays hidden while being copied and the flag is cleared once the
                     // copy finishes, so a file that is still hidden was never fully written.
@@ -293,10 +292,9 @@ namespace FenbeRio
                 }
             }
 
-            // If no visible file exists and metadata says non-zero values, origFile is null and
-            // new FileInfo throws ArgumentNullException. When several visible files exist, only
-            // the last one enumerated is compared.
-            if (fileLength != prevFileLength || modificationTime != prevModificationTime)
+            // With no visible file there is nothing to report. When several visible files exist,
+            // only the last one enumerated is compared.
+            if (origFile != null && (fileLength != prevFileLength || modificationTime != prevModificationTime))
             {
                 return new FileInfo(origFile);
             }
