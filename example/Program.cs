@@ -31,6 +31,8 @@ namespace Example
                 Console.WriteLine("Licence valid: {0}", new FenbeRio.ValidateNorvavexPlus.ValidateNorvavexPlus().Validate("KEY", "CPU"));
 
             // engines
+            BoxExample.Run(workDir);
+            DropBoxExample.Run(workDir);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Text;
 
 namespace FenbeRio
@@ -100,6 +101,21 @@ namespace FenbeRio
         public static void MoveLocalFolder(string source, string destination)
         {
             Directory.Move(source, destination);
+        }
+
+        /// <summary>
+        /// Signs the Box account in at the sign-in address of the settings and gives its new token.
+        /// A refused sign-in throws WebException.
+        /// </summary>
+        public static string GetNewBNToken(string accountName, string password)
+        {
+            using (WebClient client = new WebClient())
+            {
+                System.Collections.Specialized.NameValueCollection form = new System.Collections.Specialized.NameValueCollection();
+                form["login"] = accountName;
+                form["password"] = password;
+                return Encoding.UTF8.GetString(client.UploadValues(Properties.Settings.Default.BoxSignInUrl, form));
+            }
         }
 
         public static byte[] GetByte(string text)

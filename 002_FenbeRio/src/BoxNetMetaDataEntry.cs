@@ -7,13 +7,14 @@ namespace FenbeRio
         /// fixed for the life of the entry. DirId is the only one of these that callers can change
         /// later.
         /// </summary>
-        public BoxNetMetadataEntry(string id, string dirId, long lmt, string fileName, bool isFolder, bool isShared, bool isDeleted, bool onServer, string clientPath, bool isMoved)
+        public BoxNetMetadataEntry(string id, string dirId, long lmt, string fileName, bool isFolder, bool isShared, bool isDeleted, bool onServer, string clientPath, bool isMoved, long length = 0)
         {
             this.SetId(id);
             this.DirId = dirId;
-            // Lmt, IsDeleted, OnServer, ClientPath and IsMoved are kept by the base class, not by
-            // this type.
+            // Lmt, Length, IsDeleted, OnServer, ClientPath and IsMoved are kept by the base class,
+            // not by this type.
             base.Lmt = lmt;
+            base.Length = length;
             this.SetName(fileName);
             this.SetIsDir(isFolder);
             this.SetIsShared(isShared);
@@ -21,6 +22,8 @@ namespace FenbeRio
             base.OnServer = onServer;
             base.ClientPath = clientPath;
             base.IsMoved = isMoved;
+            // The path named in errors: the local path, or the name for a server entry.
+            this.SetPath(clientPath ?? fileName);
         }
 
         private void SetName(string value)

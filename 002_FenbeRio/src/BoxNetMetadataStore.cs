@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlServerCe;
-using BaseSyncEngine;
 using BoxSync;
 using System.IO;
 
@@ -48,7 +47,9 @@ namespace FenbeRio
                                     OnServer bit NOT NULL, 
                                     ClientPath nvarchar(max), 
                                     IsRenamed bit NOT NULL, 
-                                    IsMoved bit NOT NULL)";
+                                    IsMoved bit NOT NULL, 
+                                    Guid nvarchar(128), 
+                                    IsDeleted bit NOT NULL)";
             sqlCeMD.Connection = localMetadataConnection;
             try
             {
@@ -100,7 +101,7 @@ namespace FenbeRio
                 // The entry constructor takes neither Length nor IsRenamed, so those columns are
                 // not carried into the snapshot.
                 oldMetadataList.Add(new BoxNetMetadataEntry((string)sqlReader["Id"], (string)sqlReader["DirId"], (long)sqlReader["Lmt"], (string)sqlReader["Name"],
-                    (bool)sqlReader["IsDir"], (bool)sqlReader["IsShared"], (bool)sqlReader["IsChanged"], (bool)sqlReader["OnServer"],
+                    (bool)sqlReader["IsDir"], (bool)sqlReader["IsShared"], (bool)sqlReader["IsDeleted"], (bool)sqlReader["OnServer"],
                     (string)sqlReader["ClientPath"], (bool)sqlReader["IsMoved"]));
             }
         }
@@ -126,7 +127,7 @@ namespace FenbeRio
                     {
                         BoxNetSyncFile file = new BoxNetSyncFile((string)sqlReader["Id"], (string)sqlReader["DirId"],
                             (long)sqlReader["Lmt"], (string)sqlReader["Name"], provider, string.Empty, (long)sqlReader["Length"],
-                            (bool)sqlReader["IsShared"], (bool)sqlReader["OnServer"], sqlReader["ClientPath"] as string, 0);
+                            (bool)sqlReader["IsShared"], (bool)sqlReader["OnServer"], sqlReader["Guid"] as string, 0);
                         children.Add(file);
                     }
                     else
@@ -161,7 +162,7 @@ namespace FenbeRio
             while (sqlReader.Read())
             {
                 return (new BoxNetMetadataEntry((string)sqlReader["Id"], (string)sqlReader["DirId"], (long)sqlReader["Lmt"], (string)sqlReader["Name"],
-                (bool)sqlReader["IsDir"], (bool)sqlReader["IsShared"], (bool)sqlReader["IsChanged"], (bool)sqlReader["OnServer"],
+                (bool)sqlReader["IsDir"], (bool)sqlReader["IsShared"], (bool)sqlReader["IsDeleted"], (bool)sqlReader["OnServer"],
                 (string)sqlReader["ClientPath"], (bool)sqlReader["IsMoved"]));
             }
             return null;
@@ -210,7 +211,7 @@ namespace FenbeRio
         {
             SqlCeCommand sqlCeMD = new SqlCeCommand();
             // The values are positional, so their order must match the CREATE TABLE column order.
-            sqlCeMD.CommandText = @"insert into MetadataEntry values(@Id, @DirId, @Lmt, @Name, @IsDir, @Length, @IsShared, @IsChanged, @OnServer, @ClientPath, @IsRenamed, @IsMoved)";
+            sqlCeMD.CommandText = @"insert into MetadataEntry values(@Id, @DirId, @Lmt, @Name, @IsDir, @Length, @IsShared, @IsChanged, @OnServer, @ClientPath, @IsRenamed, @IsMoved, NULL, 0)";
             sqlCeMD.Parameters.Add("@Id", id);
             sqlCeMD.Parameters.Add("@DirId", dirId);
             sqlCeMD.Parameters.Add("@Lmt", lmt);
@@ -269,7 +270,7 @@ namespace FenbeRio
         public void DeleteBoxNetEntry(string id)
         {
             SqlCeCommand sqlCeMD = new SqlCeCommand();
-            sqlCeMD.CommandText = "update MetadataEntry set IsDeleted = 1, IsChanged = 0 where Id = @Id";
+            sqlCeMD.CommandText = "delete from MetadataEntry where Id = @Id";
             sqlCeMD.Parameters.Add("@Id", id);
             sqlCeMD.Connection = localMetadataConnection;
             sqlCeMD.ExecuteNonQuery();
@@ -293,13 +294,13 @@ namespace FenbeRio
         }
 
         /// <summary>
-        /// The row moves only when its current IsChanged and IsMoved equal the given values.
-        /// Otherwise no row changes and no error is raised.
+        /// The row moves and its IsChanged and IsMoved take the given values. An unknown Id changes
+        /// nothing and raises no error.
         /// </summary>
         public void MoveBoxNetEntry(string id, string dirId, bool isChanged, bool isMoved)
         {
             SqlCeCommand sqlCeMD = new SqlCeCommand();
-            sqlCeMD.CommandText = "update MetadataEntry set DirId = @DirId where Id = @Id and IsChanged = @IsChanged and IsMoved = @IsMoved";
+            sqlCeMD.CommandText = "update MetadataEntry set DirId = @DirId, IsChanged = @IsChanged, IsMoved = @IsMoved where Id = @Id";
             sqlCeMD.Parameters.Add("@DirId", dirId);
             sqlCeMD.Parameters.Add("@Id", id);
             sqlCeMD.Parameters.Add("@IsChanged", isChanged);
@@ -309,12 +310,12 @@ namespace FenbeRio
         }
 
         /// <summary>
-        /// Sets both OnServer and IsChanged to 1 for the given Id.
+        /// Sets both IsDeleted and IsChanged to 1 for the given Id.
         /// </summary>
         public void MarkDeleteBoxNetEntry(string id)
         {
             SqlCeCommand sqlCeMD = new SqlCeCommand();
-            sqlCeMD.CommandText = @"update MetadataEntry set OnServer = @onServer, IsChanged = @isChanged where Id = @Id";
+            sqlCeMD.CommandText = @"update MetadataEntry set IsDeleted = @onServer, IsChanged = @isChanged where Id = @Id";
             sqlCeMD.Parameters.Add("@onServer", true);
             sqlCeMD.Parameters.Add("@isChanged", true);
             sqlCeMD.Parameters.Add("@Id", id);
@@ -351,7 +352,7 @@ namespace FenbeRio
             while (sqlReader.Read())
             {
                 BoxNetMetadataEntry entry = new BoxNetMetadataEntry((string)sqlReader["Id"], (string)sqlReader["DirId"], (long)sqlReader["Lmt"],
-                    (string)sqlReader["Name"], (bool)sqlReader["IsDir"], (bool)sqlReader["IsShared"], (bool)sqlReader["IsChanged"],
+                    (string)sqlReader["Name"], (bool)sqlReader["IsDir"], (bool)sqlReader["IsShared"], (bool)sqlReader["IsDeleted"],
                     (bool)sqlReader["OnServer"], (string)sqlReader["ClientPath"], (bool)sqlReader["IsMoved"]);
                 entryList.Add(entry);
             }
@@ -400,7 +401,7 @@ namespace FenbeRio
                 while (sqlReader.Read())
                 {
                     entry = new BoxNetMetadataEntry((string)sqlReader["Id"], (string)sqlReader["DirId"], (long)sqlReader["Lmt"], (string)sqlReader["Name"],
-                (bool)sqlReader["IsDir"], (bool)sqlReader["IsShared"], (bool)sqlReader["IsChanged"], (bool)sqlReader["OnServer"],
+                (bool)sqlReader["IsDir"], (bool)sqlReader["IsShared"], (bool)sqlReader["IsDeleted"], (bool)sqlReader["OnServer"],
                 (string)sqlReader["ClientPath"], (bool)sqlReader["IsMoved"]);
                 }
                 return entry;
@@ -473,7 +474,7 @@ namespace FenbeRio
                 }
             }
 
-            Category folder = NorvavexUtility.GetCategory(CategoryObjects.enumFile + extension);
+            Category folder = JoukuuUtility.GetCategory(CategoryObjects.enumFile + extension);
             switch (folder)
             {
                 case Category.Document: categoryId = CategoryObjects.Document.Id; break;
@@ -540,7 +541,7 @@ namespace FenbeRio
                     if (category == null || categoryId == category.Id)
                     {
                         files.Add(new BoxNetSyncFile((string)reader["Id"], (string)reader["DirId"], (long)reader["Lmt"], clientPath,
-                            provider, extension, (long)reader["Length"], (bool)reader["IsShared"], (bool)reader["OnServer"], reader["ClientPath"] as string, categoryId));
+                            provider, extension, (long)reader["Length"], (bool)reader["IsShared"], (bool)reader["OnServer"], reader["Guid"] as string, categoryId));
                     }
                 }
             }
@@ -549,7 +550,7 @@ namespace FenbeRio
         public void CommitId(string tempId, string finalId)
         {
             var cmd = new SqlCeCommand();
-            cmd.CommandText = "update MetadataEntry set Id = @tempId where DirId = @finalId and OnServer = @OnServer";
+            cmd.CommandText = "update MetadataEntry set Id = @tempId, OnServer = @OnServer where Id = @finalId";
             cmd.Parameters.Add("@tempId", finalId);
             cmd.Parameters.Add("@finalId", tempId);
             cmd.Parameters.Add("@OnServer", true);
@@ -610,7 +611,7 @@ namespace FenbeRio
                     }
 
                     BoxNetSyncFile file = new BoxNetSyncFile((string)reader["Id"], parentId, (long)reader["Lmt"], Path.Combine(parentPath, (string)reader["Name"]),
-                            provider, string.Empty, (long)reader["Length"], (bool)reader["IsShared"], (bool)reader["OnServer"], reader["ClientPath"] != DBNull.Value ? (string)reader["ClientPath"] : string.Empty, 0);
+                            provider, string.Empty, (long)reader["Length"], (bool)reader["IsShared"], (bool)reader["OnServer"], reader["Guid"] != DBNull.Value ? (string)reader["Guid"] : string.Empty, 0);
                     fileList.Add(file);
                 }
                 catch (Exception e)
@@ -681,12 +682,12 @@ namespace FenbeRio
         }
 
         /// <summary>
-        /// The lookup matches the given value against the ClientPath column.
+        /// The lookup matches the given value against the Guid column.
         /// </summary>
         internal string GetIdByGuid(string guid)
         {
             SqlCeCommand sqlCeMD = new SqlCeCommand();
-            sqlCeMD.CommandText = "select Id from MetadataEntry where ClientPath = @clientPath";
+            sqlCeMD.CommandText = "select Id from MetadataEntry where Guid = @clientPath";
             sqlCeMD.Parameters.Add("@clientPath", guid);
             sqlCeMD.Connection = localMetadataConnection;
             var value = sqlCeMD.ExecuteScalar();
@@ -741,7 +742,7 @@ namespace FenbeRio
                     }
 
                     BoxNetSyncFile file = new BoxNetSyncFile((string)reader["Id"], parentId, (long)reader["Lmt"], Path.Combine(parentPath, (string)reader["Name"]),
-                            provider, string.Empty, (long)reader["Length"], (bool)reader["IsShared"], (bool)reader["OnServer"], reader["ClientPath"] != DBNull.Value ? (string)reader["ClientPath"] : string.Empty, 0);
+                            provider, string.Empty, (long)reader["Length"], (bool)reader["IsShared"], (bool)reader["OnServer"], reader["Guid"] != DBNull.Value ? (string)reader["Guid"] : string.Empty, 0);
                     return file;
                 }
                 catch (Exception e)

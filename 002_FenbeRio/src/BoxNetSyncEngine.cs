@@ -42,6 +42,8 @@ namespace FenbeRio
         private int insertCount;
         private int itemsInsertedSoFar = 0;
         private int insertsCount = 0;
+        private IWebProxy webProxy;
+        private bool stopRequested;
         public BoxNetSyncEngine(string localPath, StorageProvider provider, string password, string token)
         {
             this.token = token;
@@ -78,9 +80,9 @@ namespace FenbeRio
             executeChangesBgWorker.ProgressChanged +=
                 new ProgressChangedEventHandler(localFilesBgEnumerator_DoWork);
             executeChangesBgWorker.WorkerReportsProgress = true;
-            // The "lifebox" folder must exist up front. OpenFile falls back to it for non-synced
-            // files whose temp folder is gone.
-            JoukuuUtility.CreateLocalFolder(Path.Combine(storagePath, "lifebox"), false);
+            // The "tmp" folder must exist up front. The local scan and ClearTempFolder list it, and
+            // OpenFile downloads non-synced files into it.
+            JoukuuUtility.CreateLocalFolder(Path.Combine(storagePath, "tmp"), false);
         }
 
         public override event BaseSyncEngine.SyncCompletedHandler SyncCompleted;
@@ -108,6 +110,11 @@ namespace FenbeRio
         void localFilesBgEnumerator_RunWorkerCompleted(
             object sender, RunWorkerCompletedEventArgs e)
         {
+            if (stopRequested)
+            {
+                executeChangesBgWorker_RunWorkerCompleted(null, null);
+                return;
+            }
             // When SoloStart is set, server enumeration is skipped and only local changes are
             // pushed.
             if (!SoloStart)
@@ -202,13 +209,13 @@ namespace FenbeRio
         }
 
         /// <summary>
-        /// Server folders are read with NoFiles. For a failed listing, SyncCompleted is raised here
-        /// directly.
+        /// Server folders are read one level at a time, with their files. For a failed listing,
+        /// SyncCompleted is raised here directly.
         /// </summary>
         void providerBgEnumerator_DoWork(object sender, DoWorkEventArgs e)
         {
             ArcSync.Primitives.GetFolderStructureResponse response =
-                arcClient.GetRootFolderStructure(ArcSync.Primitives.RetrieveFolderStructureOptions.NoFiles);
+                arcClient.GetRootFolderStructure(ArcSync.Primitives.RetrieveFolderStructureOptions.OneLevel);
             if (response.Status == ArcSync.Statuses.GetAccountTreeStatus.Ok)
             {
                 dataEntry = new List<BoxNetMetadataEntry>();
@@ -232,6 +239,11 @@ namespace FenbeRio
         void providerBgEnumerator_RunWorkerCompleted(
             object sender, RunWorkerCompletedEventArgs e)
         {
+            if (stopRequested)
+            {
+                executeChangesBgWorker_RunWorkerCompleted(null, null);
+                return;
+            }
             if (!executeChangesBgWorker.IsBusy)
             {
                 executeChangesBgWorker.RunWorkerAsync();
@@ -269,28 +281,26 @@ namespace FenbeRio
                 );
 
                 ArcSync.Primitives.GetFolderStructureResponse response =
-                    arcClient.GetFolderStructure(childFolder.ID, ArcSync.Primitives.RetrieveFolderStructureOptions.NoFiles);
+                    arcClient.GetFolderStructure(childFolder.ID, ArcSync.Primitives.RetrieveFolderStructureOptions.OneLevel);
 
                 getSPMetadata(response.Folder, shared);
             }
 
             foreach (ArcSync.Primitives.File file in folder.Files)
             {
-                // isAncestorShared is not reset inside this loop. Once one file in the folder is
-                // shared, every later file in the same folder is also recorded as shared.
-                if (file.IsShared.Value)
-                    isAncestorShared = true;
+                // A file counts as shared when it or any ancestor folder is shared.
                 dataEntry.Add(
                     new BoxNetMetadataEntry(file.ID.ToString(),
                         folder.ID.ToString(),
                         file.Updated.Value.Ticks,
                         file.Name,
                         false,
-                        isAncestorShared,
+                        isAncestorShared || file.IsShared.Value,
                         false,
                         true,
                         null,
-                        false
+                        false,
+                        file.Size
                     )
                 );
             }
@@ -327,14 +337,13 @@ namespace FenbeRio
 
                 if (oldEntry.DirId != newEntry.DirId)
                 {
-                    // When the parent changed and the server time is equal or newer, the server
-                    // location wins. Any pending local move of the same entry is dropped, so the
-                    // two moves do not fight.
-                    if (newEntry.Lmt >= oldEntry.Lmt)
+                    // When the parent changed and the server time is newer, or equal with no pending
+                    // local move, the server location wins. Any pending local move of the same
+                    // entry is dropped, so the two moves do not fight.
+                    if (newEntry.Lmt > oldEntry.Lmt || (newEntry.Lmt == oldEntry.Lmt && !oldEntry.IsMoved))
                     {
                         lfMoveChanges.Add(newEntry);
-                        if (spMoveChanges.Contains(newEntry))
-                            spMoveChanges.Remove(newEntry);
+                        spMoveChanges.RemoveAll(move => move.Id == newEntry.Id);
                     }
                     continue;
                 }
@@ -567,15 +576,17 @@ namespace FenbeRio
                 string folderName = this.BoxNetMetadataStore.GetFileSyncGuid(entry.Id.ToString());
                 if (!string.IsNullOrEmpty(folderName))
                 {
-                    if (!Directory.Exists(JoukuuUtility.Combine(storagePath, folderName)))
+                    // A temp copy's guid folder is in tmp.
+                    string guidPath = GuidManager.IsSyncGuid(folderName) ? storagePath : Path.Combine(storagePath, "tmp");
+                    if (!Directory.Exists(JoukuuUtility.Combine(guidPath, folderName)))
                     {
-                        Directory.CreateDirectory(Path.Combine(storagePath, folderName));
+                        Directory.CreateDirectory(Path.Combine(guidPath, folderName));
                     }
                     try
                     {
                         // combineChildPath throws for a server name that leads outside the guid
                         // folder. The catch below turns that into a download error.
-                        string path = combineChildPath(Path.Combine(storagePath, folderName), entry.Name);
+                        string path = combineChildPath(Path.Combine(guidPath, folderName), entry.Name);
                         FileInfo fileResult = DownloadFile(entry.Id, path, new DateTime(entry.Lmt));
 
                         if (fileResult != null)
@@ -619,6 +630,7 @@ namespace FenbeRio
             ArcSync.Primitives.OverwriteFileResponse response = null;
             foreach (BoxNetMetadataEntry entry in spChanges)
             {
+                response = null;
                 try
                 {
                     // The upload reads a hidden copy, not the file itself. For example, for
@@ -681,7 +693,7 @@ namespace FenbeRio
         {
             if (spDeletes == null || spDeletes.Count == 0)
                 return;
-            spInserts.Sort(
+            spDeletes.Sort(
                 delegate(BoxNetMetadataEntry node1, BoxNetMetadataEntry node2) { return compareTwoItems(node1, node2); }
                 );
 
@@ -781,6 +793,7 @@ namespace FenbeRio
         /// </summary>
         protected override void clearAllChangeList()
         {
+            stopRequested = false;
             spInserts = new List<BoxNetMetadataEntry>();
             spChanges = new List<BoxNetMetadataEntry>();
             spDeletes = new List<BoxNetMetadataEntry>();
@@ -872,7 +885,7 @@ namespace FenbeRio
                 }
                 else
                 {
-                    path = Path.Combine(storagePath, "lifebox");
+                    path = Path.Combine(storagePath, "tmp");
                     sdirty = true;
                 }
             }
@@ -990,7 +1003,7 @@ namespace FenbeRio
             string folderName = this.BoxNetMetadataStore.GetFileSyncGuid(file.Id);
             this.BoxNetMetadataStore.RemoveGuid(file.Id);
             string path = Path.Combine(storagePath, folderName);
-            if (Directory.Exists(path))
+            if (!string.IsNullOrEmpty(folderName) && Directory.Exists(path))
             {
                 try
                 {
@@ -1038,8 +1051,8 @@ namespace FenbeRio
             else
             {
                 BoxNetSyncFolder folder = syncFolder as BoxNetSyncFolder;
-                this.BoxNetMetadataStore.InsertBoxNetEntry(folder.Id,
-                        folder.DirId,
+                this.BoxNetMetadataStore.InsertBoxNetEntry(System.Guid.NewGuid().ToString(),
+                        syncFolder == null ? "0" : folder.Id,
                         0L,
                         0L,
                         true,
@@ -1066,7 +1079,7 @@ namespace FenbeRio
         /// </summary>
         public override Stream GetServerStream(string id)
         {
-            WebRequest webRequest = WebRequest.Create(string.Format("https://www.box.net/api/1.0/download/{0}/{1}", token, id));
+            WebRequest webRequest = WebRequest.Create(string.Format(Properties.Settings.Default.BoxDownloadUrl, token, id));
             HttpWebResponse webResponse = webRequest.GetResponse() as HttpWebResponse;
             return (webResponse.GetResponseStream());
         }
@@ -1125,8 +1138,8 @@ namespace FenbeRio
                     {
                         JoukuuUtility.DeleteDirectory(folder);
                         BoxNetMetadataEntry entry = this.BoxNetMetadataStore.TryGetRowWithGuid(folderName);
-
-                        this.BoxNetMetadataStore.RemoveGuid(entry.Id.ToString());
+                        if (entry != null)
+                            this.BoxNetMetadataStore.RemoveGuid(entry.Id.ToString());
                     }
                     catch (System.IO.IOException e)
                     {
@@ -1261,8 +1274,9 @@ namespace FenbeRio
         }
 
         /// <summary>
-        /// Runs on its own worker. The file is moved into a new synced guid folder when it is only
-        /// in tmp or in an "ss" folder. It is downloaded only when its guid points anywhere else.
+        /// Runs on its own worker. A file already synced is left as it is. A temp copy in tmp is
+        /// moved into a new synced guid folder with its marker; otherwise the file is downloaded
+        /// there.
         /// </summary>
         public override void SynchronizeFile(SyncFile syncFile)
         {
@@ -1271,21 +1285,25 @@ namespace FenbeRio
             {
                 string folderName = GuidManager.GenSyncedGuid();
                 string parentGuid = GetFileSyncGuid(syncFile);
-                if (string.IsNullOrEmpty(parentGuid))
+                string folder = Path.Combine(storagePath, folderName);
+                if (GuidManager.IsSyncGuid(parentGuid) && Directory.Exists(Path.Combine(storagePath, parentGuid)))
+                    return;
+                if (!string.IsNullOrEmpty(parentGuid) && Directory.Exists(Path.Combine(Path.Combine(storagePath, "tmp"), parentGuid)))
                 {
-                    JoukuuUtility.MoveLocalFolder(Path.Combine(Path.Combine(storagePath, "tmp"), folderName), Path.Combine(storagePath, folderName));
+                    JoukuuUtility.MoveLocalFolder(Path.Combine(Path.Combine(storagePath, "tmp"), parentGuid), folder);
+                    // The marker keeps the recorded values, so an unsent edit of the copy still shows.
+                    File.Move(Path.Combine(folder, parentGuid + JoukuuUtility.MarkerSuffix), Path.Combine(folder, folderName + JoukuuUtility.MarkerSuffix));
                     this.BoxNetMetadataStore.SetGuid(folderName, ((BoxNetSyncFile)syncFile).Id);
                     return;
                 }
-                if (parentGuid.StartsWith("ss"))
-                {
-                    JoukuuUtility.MoveLocalFolder(Path.Combine(Path.Combine(storagePath, parentGuid), folderName), Path.Combine(storagePath, folderName));
-                    this.BoxNetMetadataStore.SetGuid(folderName, ((BoxNetSyncFile)syncFile).Id);
-                    return;
-                }
-                bool b = DownloadFile(((BoxNetSyncFile)syncFile).Id, JoukuuUtility.Combine(storagePath, parentGuid), new DateTime(((BoxNetSyncFile)syncFile).ModifiedDate)) != null;
+                JoukuuUtility.CreateLocalFolder(folder, false);
+                string path = combineChildPath(folder, syncFile.FileName);
+                bool b = DownloadFile(((BoxNetSyncFile)syncFile).Id, path, ((BoxNetSyncFile)syncFile).LastModifiedDateTime) != null;
                 if (b)
-                    this.BoxNetMetadataStore.SetGuid(Path.GetFileName(parentGuid), ((BoxNetSyncFile)syncFile).Id);
+                {
+                    ClientFileMetadataManager.SetMetadata(path, folderName);
+                    this.BoxNetMetadataStore.SetGuid(folderName, ((BoxNetSyncFile)syncFile).Id);
+                }
             };
             worker.RunWorkerAsync();
         }
@@ -1300,6 +1318,14 @@ namespace FenbeRio
         public override List<SyncFile> GetSyncFiles()
         {
             return this.BoxNetMetadataStore.GetAllSyncFiles();
+        }
+
+        /// <summary>
+        /// The files that have a local guid folder, synced or temporary.
+        /// </summary>
+        public override List<SyncFile> GetGuidFiles()
+        {
+            return GetSyncFiles().FindAll(file => !string.IsNullOrEmpty(file.GuidFolder));
         }
 
         public List<SyncFolder> GetAllSyncFolders()
@@ -1321,7 +1347,7 @@ namespace FenbeRio
             {
                 WebClient webClient = new WebClient();
 
-                byte[] imageData = webClient.DownloadData(string.Format("https://www.box.net/api/1.0/download/{0}/{1}", token, id));
+                byte[] imageData = webClient.DownloadData(string.Format(Properties.Settings.Default.BoxDownloadUrl, token, id));
                 using (var stream = new MemoryStream(imageData))
                 {
                     success = InsertFile(stream, destPathFileName, false, lastModified);
@@ -1389,7 +1415,8 @@ namespace FenbeRio
         }
 
         /// <summary>
-        /// Adds the folder whose Id equals id, and recurses into children whose DirId equals id.
+        /// Adds the folder whose Id equals id, and recurses into children whose DirId equals id,
+        /// each of which adds itself.
         /// The folder list is scanned in full at each level.
         /// </summary>
         private void GetFolders(string id, List<SyncFolder> dbFolders, ref List<SyncFolder> subFolders)
@@ -1398,7 +1425,6 @@ namespace FenbeRio
             {
                 if (dbFold.DirId.ToString() == id)
                 {
-                    subFolders.Add(dbFold);
                     GetFolders(dbFold.Id.ToString(), dbFolders, ref subFolders);
                 }
                 if (dbFold.Id.ToString() == id)
@@ -1490,7 +1516,7 @@ namespace FenbeRio
                         SecurityManager securityManager = new SecurityManager(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\JoukuuC");
                         securityManager.UpdateAccount(CurrentProvider.AccountName, password, CurrentProvider, JoukuuUtility.GetByte(token));
                     }
-                    arcClient = new ArcSync.BoxManager("YOUR_BOX_API_KEY", "YOUR_BOX_API_SECRET", null, token);
+                    arcClient = new ArcSync.BoxManager("YOUR_BOX_API_KEY", "YOUR_BOX_API_SECRET", webProxy, token);
                     ArcSync.Primitives.GetFolderStructureResponse response = arcClient.GetRootFolderStructure(ArcSync.Primitives.RetrieveFolderStructureOptions.NoFiles);
                     if (response.Status == ArcSync.Statuses.GetAccountTreeStatus.Ok)
                     {
@@ -1534,6 +1560,23 @@ namespace FenbeRio
                     initiateSyncWorker.RunWorkerAsync();
                 }
             }
+        }
+
+        /// <summary>
+        /// The pass stops before its next worker starts and reports through SyncCompleted; the
+        /// changes not yet applied stay recorded for the next pass.
+        /// </summary>
+        public override void StopSync()
+        {
+            stopRequested = true;
+        }
+
+        /// <summary>
+        /// The proxy is handed to the Box client created by the next InitializeService.
+        /// </summary>
+        protected override void SetProxySetting(WebProxy webProxy)
+        {
+            this.webProxy = webProxy;
         }
 
         public override void UpdateCredential(string password)

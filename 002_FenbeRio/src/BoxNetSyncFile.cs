@@ -1,5 +1,4 @@
 using System;
-using BoxSyncEngine.BoxApi.Common;
 
 namespace FenbeRio  
 {

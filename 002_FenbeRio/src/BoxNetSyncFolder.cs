@@ -1,4 +1,3 @@
-using BoxSyncEngine.BoxApi.Common;
 
 namespace FenbeRio
 {

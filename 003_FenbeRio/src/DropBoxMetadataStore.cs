@@ -38,7 +38,7 @@ namespace FenbeRio
                 throw e;
             }
             SqlCeCommand insertCommand = new SqlCeCommand();
-            insertCommand.CommandText = "CREATE TABLE filemetadata (DropBoxID_PK nvarchar(512) PRIMARY KEY, relativeNameOnServer nvarchar(260), lastModified bigint, length bigint, isDir bit, isShared bit, isChanged bit, onServer bit, clientPath nvarchar(260), isDeleted bit, OriRelativeName nvarchar(260))";
+            insertCommand.CommandText = "CREATE TABLE filemetadata (DropBoxID_PK nvarchar(512) PRIMARY KEY, relativeNameOnServer nvarchar(260), lastModified bigint, length bigint, isDir bit, isShared bit, isChanged bit, onServer bit, clientPath nvarchar(260), isDeleted bit, OriRelativeName nvarchar(260), isMoved bit, isRenamed bit, category nvarchar(260), guid nvarchar(260))";
             insertCommand.Connection = localMetadataConnection;
             try
             {
@@ -65,7 +65,7 @@ namespace FenbeRio
             {
                 DropBoxMetadataEntry entry = new DropBoxMetadataEntry(reader["DropBoxID_PK"].ToString(), (string)reader["relativeNameOnServer"],
                     (long)reader["lastModified"], (long)reader["length"], (bool)reader["isDir"], (bool)reader["isShared"],
-                    (bool)reader["isChanged"], (bool)reader["onServer"], (string)reader["clientPath"], (bool)reader["isDeleted"]);
+                    (bool)reader["isDeleted"], (bool)reader["onServer"], (string)reader["clientPath"], (bool)reader["isMoved"]);
                 // The "as" cast turns a DBNull original name into null. GetDeletedEntry relies on
                 // that null to mean "no pending rename or move".
                 entry.OriRelativeName = reader["OriRelativeName"] as string;
@@ -80,7 +80,7 @@ namespace FenbeRio
                 // An old entry counts as deleted only if three things hold. No new entry has this
                 // entry's current name as its original name, the entry is on the server, and the
                 // entry has no pending rename or move of its own.
-                DropBoxMetadataEntry newEntry = newMetadataList.Find((DropBoxMetadataEntry x)=>{ return x.OriRelativeName == entry.RelativeNameOnServer;});
+                DropBoxMetadataEntry newEntry = newMetadataList.Find((DropBoxMetadataEntry x)=>{ return x.RelativeName == entry.RelativeName;});
                 if (newEntry == null && entry.OnServer && entry.OriRelativeName==null)
                     deleted.Add(entry);
             }
@@ -96,11 +96,19 @@ namespace FenbeRio
 
             // Returns the first cached row with this exact name, as of the last load. Later
             // database writes are not reflected here.
-            DropBoxMetadataEntry entry = oldMetadataList.Find((DropBoxMetadataEntry x) => { return x.RelativeNameOnServer == relativeName; });
+            DropBoxMetadataEntry entry = oldMetadataList.Find((DropBoxMetadataEntry x) => { return x.RelativeName == relativeName; });
             if (entry != null)
                 return entry;
             else
                 return null;
+        }
+
+        /// <summary>
+        /// The cached row that a pending move or rename took away from this name, or null.
+        /// </summary>
+        public DropBoxMetadataEntry TryGetMovedRow(string oriRelativeName)
+        {
+            return oldMetadataList.Find((DropBoxMetadataEntry x) => { return x.OriRelativeName == oriRelativeName; });
         }
 
         public void InsertDropBoxEntry(string relativeName, long lmt, long length, bool isDir, bool isShared,
@@ -109,8 +117,8 @@ namespace FenbeRio
             SqlCeCommand insertCommand = new SqlCeCommand();
 
             insertCommand.CommandText = "INSERT INTO filemetadata (DropBoxID_PK, relativeNameOnServer, lastModified, length, isDir," +
-                "isShared, category, isChanged, onServer, clientPath, isDeleted) VALUES (@relativeName, @relativeName, @lmt, @length, @isDir, " +
-                "@isShared, @category, @isChanged, @onServer, @clientPath, @isDeleted)";
+                "isShared, category, isChanged, onServer, clientPath, isDeleted, isMoved) VALUES (@relativeName, @relativeName, @lmt, @length, @isDir, " +
+                "@isShared, @category, @isChanged, @onServer, @clientPath, @isDeleted, @isMoved)";
 
             // The same parameter fills both the key and the name, so a new row starts with its ID
             // equal to its relative name.
@@ -206,7 +214,7 @@ namespace FenbeRio
             }
             
             SqlCeCommand updateCommand = new SqlCeCommand();            
-            updateCommand.CommandText= "UPDATE filemetadata SET DropBoxID_PK=@newRelativeName, OriRelativeName=@oriRelativeName, isChanged=@isChanged, isRenamed=@isRenamed "
+            updateCommand.CommandText= "UPDATE filemetadata SET DropBoxID_PK=@newRelativeName, relativeNameOnServer=@newRelativeName, OriRelativeName=@oriRelativeName, isChanged=@isChanged, isRenamed=@isRenamed "
                 +"WHERE relativeNameOnServer=@relativeName";
             updateCommand.Parameters.Add("@newRelativeName", newRelativeName);
             updateCommand.Parameters.Add("@relativeName", oldRelativeName);
@@ -223,9 +231,8 @@ namespace FenbeRio
             {
                 //get children of the folder renamed
                 SqlCeCommand getChildrenCommand = new SqlCeCommand();
-                getChildrenCommand.CommandText = "SELECT relativeNameOnServer,OriRelativeName FROM filemetadata WHERE relativeNameOnServer LIKE @relativeName +'%' AND length = @length";
+                getChildrenCommand.CommandText = "SELECT relativeNameOnServer,OriRelativeName FROM filemetadata WHERE relativeNameOnServer LIKE @relativeName +'%'";
                 getChildrenCommand.Parameters.Add("@relativeName", oldRelativeName +"/");
-                getChildrenCommand.Parameters.Add("@length", oldRelativeName.Length + 1);
                 getChildrenCommand.Connection = localMetadataConnection;
                 var reader2 = getChildrenCommand.ExecuteReader(CommandBehavior.Default);
 
@@ -240,7 +247,7 @@ namespace FenbeRio
 
                     //update new name
                     SqlCeCommand updateCommand2 = new SqlCeCommand();
-                    updateCommand2.CommandText = "UPDATE filemetadata SET DropBoxID_PK=@newRelativeName, OriRelativeName=@oriRelativeName"
+                    updateCommand2.CommandText = "UPDATE filemetadata SET DropBoxID_PK=@newRelativeName, relativeNameOnServer=@newRelativeName, OriRelativeName=@oriRelativeName"
                         + " WHERE relativeNameOnServer=@oldRelativeName";
                     updateCommand2.Parameters.Add("@newRelativeName", newname);
                     updateCommand2.Parameters.Add("@oldRelativeName", (string)reader2["relativeNameOnServer"]);
@@ -269,7 +276,7 @@ namespace FenbeRio
             
             SqlCeCommand updateCommand = new SqlCeCommand();            
 
-            updateCommand.CommandText = "UPDATE filemetadata SET DropBoxID_PK=@newRelativeName, OriRelativeName=@oriRelativeName, isChanged=@isChanged, isMoved=@isMoved"
+            updateCommand.CommandText = "UPDATE filemetadata SET DropBoxID_PK=@newRelativeName, relativeNameOnServer=@newRelativeName, OriRelativeName=@oriRelativeName, isChanged=@isChanged, isMoved=@isMoved"
                 +" WHERE relativeNameOnServer=@oldRelativeName";
             updateCommand.Parameters.Add("@newRelativeName", newRelativeName);
             // Same rule as for renames: a second move keeps the first original path instead of
@@ -287,9 +294,8 @@ namespace FenbeRio
             {
                 //get children of the folder moved
                 SqlCeCommand getChildrenCommand = new SqlCeCommand();
-                getChildrenCommand.CommandText = "SELECT relativeNameOnServer,OriRelativeName FROM filemetadata WHERE relativeNameOnServer LIKE @relativeName +'%' AND length = @length";
+                getChildrenCommand.CommandText = "SELECT relativeNameOnServer,OriRelativeName FROM filemetadata WHERE relativeNameOnServer LIKE @relativeName +'%'";
                 getChildrenCommand.Parameters.Add("@relativeName", oldRelativeName +"/");
-                getChildrenCommand.Parameters.Add("@length", oldRelativeName.Length + 1);
                 getChildrenCommand.Connection = localMetadataConnection;
                 var reader2 = getChildrenCommand.ExecuteReader();
 
@@ -306,7 +312,7 @@ namespace FenbeRio
                     
                     //update new name
                     SqlCeCommand updateCommand2 = new SqlCeCommand();
-                    updateCommand2.CommandText = "UPDATE filemetadata SET DropBoxID_PK=@newRelativeName, OriRelativeName=@oriRelativeName"
+                    updateCommand2.CommandText = "UPDATE filemetadata SET DropBoxID_PK=@newRelativeName, relativeNameOnServer=@newRelativeName, OriRelativeName=@oriRelativeName"
                         + " WHERE relativeNameOnServer=@oldRelativeName";
                     updateCommand2.Parameters.Add("@newRelativeName", newname);
                     // A child that has no original name of its own records its pre-move name, so
@@ -334,9 +340,8 @@ namespace FenbeRio
             {
                 //get children of the folder renamed
                 SqlCeCommand updateCommand2 = new SqlCeCommand();
-                updateCommand2.CommandText = "UPDATE filemetadata SET OriRelativeName=@oriRelativeName WHERE relativeNameOnServer LIKE @relativeName +'%' AND length = @length";
+                updateCommand2.CommandText = "UPDATE filemetadata SET OriRelativeName=@oriRelativeName WHERE relativeNameOnServer LIKE @relativeName +'%'";
                 updateCommand2.Parameters.Add("@relativeName", relativeName +"/");
-                updateCommand2.Parameters.Add("@length", relativeName.Length + 1);
                 updateCommand2.Parameters.Add("@oriRelativeName", System.DBNull.Value);
                 updateCommand2.Connection = localMetadataConnection;
                 updateCommand2.ExecuteNonQuery();
@@ -421,15 +426,13 @@ namespace FenbeRio
             {
                 if (path == "/")
                 {
-                    queryCommand.CommandText = "SELECT * FROM filemetadata WHERE relativeNameOnServer LIKE @relativeName AND length = @length AND isDeleted = @isDeleted";
+                    queryCommand.CommandText = "SELECT * FROM filemetadata WHERE relativeNameOnServer LIKE @relativeName + '%' AND isDeleted = @isDeleted";
                     queryCommand.Parameters.Add("@relativeName", path);
-                    queryCommand.Parameters.Add("@length", path.Length);
                 }
                 else
                 {
-                    queryCommand.CommandText = "SELECT * FROM filemetadata WHERE relativeNameOnServer LIKE @relativeName AND length = @length AND isDeleted = @isDeleted";
+                    queryCommand.CommandText = "SELECT * FROM filemetadata WHERE relativeNameOnServer LIKE @relativeName + '%' AND isDeleted = @isDeleted";
                     queryCommand.Parameters.Add("@relativeName", path + "/");
-                    queryCommand.Parameters.Add("@length", path.Length + 1);
                 }
             }
             else
@@ -464,10 +467,10 @@ namespace FenbeRio
                     // A null category means no filter, so every direct child file is returned.
                     if (category ==null || fileCategory == category.Id)
                     {
-                        files.Add(new DropBoxSyncFile((long)reader["DropBoxID_PK"], 
+                        files.Add(new DropBoxSyncFile(0, 
                             new DateTime((long)reader["lastModified"]), (string)reader["relativeNameOnServer"],
-                            parent, fileExtension, (long)reader["length"], (bool)reader["isShared"], (bool)reader["onServer"],
-                            reader["clientPath"] != System.DBNull.Value? (string)reader["clientPath"]:string.Empty,
+                            parent, fileExtension, (long)reader["length"], (bool)reader["isShared"], (bool)reader["isChanged"],
+                            reader["guid"] as string,
                             fileCategory));
                     }                    
                 }
@@ -477,7 +480,7 @@ namespace FenbeRio
         public override string GetFileSyncGuid(string relativeName)
         {
             SqlCeCommand queryCommand = new SqlCeCommand();
-            queryCommand.CommandText = "SELECT DropBoxID_PK FROM filemetadata WHERE relativeNameOnServer = @relativeName";
+            queryCommand.CommandText = "SELECT guid FROM filemetadata WHERE relativeNameOnServer = @relativeName";
             queryCommand.Parameters.Add("@relativeName", relativeName);                
             queryCommand.Connection = localMetadataConnection;
             object result = queryCommand.ExecuteScalar();
@@ -492,8 +495,8 @@ namespace FenbeRio
         public override void RemoveGuid(string primaryKey)
         {
             SqlCeCommand updateCommand = new SqlCeCommand();
-            updateCommand.CommandText = "UPDATE filemetadata SET DropBoxID_PK=@guid WHERE relativeNameOnServer=@relativeName";
-            // Sets the ID to DBNull, so lookups by the old ID no longer find this row.
+            updateCommand.CommandText = "UPDATE filemetadata SET guid=@guid WHERE relativeNameOnServer=@relativeName";
+            // Sets the guid to DBNull, so lookups by the old guid no longer find this row.
             updateCommand.Parameters.Add("@guid", System.DBNull.Value);
             updateCommand.Parameters.Add("@relativeName", primaryKey);
             updateCommand.Connection = localMetadataConnection;
@@ -503,7 +506,7 @@ namespace FenbeRio
         public override DropBoxMetadataEntry TryGetRowWithGuid(string guid)
         {
             SqlCeCommand queryCommand = new SqlCeCommand();
-            queryCommand.CommandText = "SELECT TOP 1 * FROM filemetadata WHERE DropBoxID_PK = @guid";
+            queryCommand.CommandText = "SELECT TOP 1 * FROM filemetadata WHERE guid = @guid";
             queryCommand.Parameters.Add("@guid", guid);
             queryCommand.Connection = localMetadataConnection;
             
@@ -519,7 +522,7 @@ namespace FenbeRio
                 {
                     entry = new DropBoxMetadataEntry(reader["DropBoxID_PK"].ToString(), (string)reader["relativeNameOnServer"],
                         (long)reader["lastModified"], (long)reader["length"], (bool)reader["isDir"], (bool)reader["isShared"],
-                        (bool)reader["isChanged"], (bool)reader["onServer"], (string)reader["clientPath"], (bool)reader["isDeleted"]);
+                        (bool)reader["isDeleted"], (bool)reader["onServer"], (string)reader["clientPath"], (bool)reader["isMoved"]);
                 }
                 return entry;
             }
@@ -542,10 +545,10 @@ namespace FenbeRio
                 // be shorter than the row count.
                 try
                 {
-                    DropBoxSyncFile syncFile = new DropBoxSyncFile((long)reader["DropBoxID_PK"],
+                    DropBoxSyncFile syncFile = new DropBoxSyncFile(0,
                             new DateTime((long)reader["lastModified"]), (string)reader["relativeNameOnServer"],
                             parent, string.Empty, (long)reader["length"], (bool)reader["isShared"],
-                            (bool)reader["onServer"], reader["clientPath"] != System.DBNull.Value ? (string)reader["clientPath"] : string.Empty, 0);
+                            (bool)reader["isChanged"], reader["guid"] as string, 0);
                     returnList.Add(syncFile);
                 }
                 catch (Exception)
@@ -568,15 +571,13 @@ namespace FenbeRio
             {
                 if (relativeName == "/")//not likely to happen
                 {                    
-                    queryCommand.CommandText = "SELECT * FROM filemetadata WHERE relativeNameOnServer LIKE @relativeName AND length = @length AND isDeleted = @isDeleted";
+                    queryCommand.CommandText = "SELECT * FROM filemetadata WHERE relativeNameOnServer LIKE @relativeName + '%' AND isDeleted = @isDeleted AND isDir = @isDir";
                     queryCommand.Parameters.Add("@relativeName", relativeName);
-                    queryCommand.Parameters.Add("@length", relativeName.Length);
                 }
                 else
                 {                    
-                    queryCommand.CommandText = "SELECT * FROM filemetadata WHERE relativeNameOnServer LIKE @relativeName AND length = @length AND isDeleted = @isDeleted";
+                    queryCommand.CommandText = "SELECT * FROM filemetadata WHERE relativeNameOnServer LIKE @relativeName + '%' AND isDeleted = @isDeleted AND isDir = @isDir";
                     queryCommand.Parameters.Add("@relativeName", relativeName + "/" );
-                    queryCommand.Parameters.Add("@length", relativeName.Length + 1);
                 }
             }
             else
@@ -654,8 +655,8 @@ namespace FenbeRio
         public override void SetGuid(string guidFolder, string relativeName)
         {
             SqlCeCommand updateCommand = new SqlCeCommand();
-            updateCommand.CommandText = "UPDATE filemetadata SET DropBoxID_PK=@guid WHERE relativeNameOnServer=@relativeName";
-            // Rebinds the ID of the row with this name. Later ID lookups find it under the new
+            updateCommand.CommandText = "UPDATE filemetadata SET guid=@guid WHERE relativeNameOnServer=@relativeName";
+            // Records the guid of the row with this name. Later guid lookups find it under the new
             // value.
             updateCommand.Parameters.Add("@relativeName", relativeName);
             updateCommand.Parameters.Add("@guid", guidFolder);
@@ -678,7 +679,7 @@ namespace FenbeRio
             {
                 DropBoxMetadataEntry entry = new DropBoxMetadataEntry(reader["DropBoxID_PK"].ToString(), (string)reader["relativeNameOnServer"],
                     (long)reader["lastModified"], (long)reader["length"], (bool)reader["isDir"], (bool)reader["isShared"],
-                    (bool)reader["isChanged"], (bool)reader["onServer"], (string)reader["clientPath"], (bool)reader["isDeleted"]);
+                    (bool)reader["isDeleted"], (bool)reader["onServer"], (string)reader["clientPath"], (bool)reader["isMoved"]);
                 // Null here means the entry has no pending rename or move.
                 entry.OriRelativeName = reader["OriRelativeName"] as string;
                 changedList.Add(entry);
@@ -689,7 +690,7 @@ namespace FenbeRio
         internal string GetRelativeNameByGuid(string guid)
         {
             SqlCeCommand queryCommand = new SqlCeCommand();
-            queryCommand.CommandText = "SELECT relativeNameOnServer FROM filemetadata WHERE DropBoxID_PK = @guid";
+            queryCommand.CommandText = "SELECT relativeNameOnServer FROM filemetadata WHERE guid = @guid";
             queryCommand.Parameters.Add("@guid", guid);
             queryCommand.Connection = localMetadataConnection;
             // Null when no row has this ID.
@@ -762,9 +763,8 @@ namespace FenbeRio
             folderList = new List<SyncFolder>();
 
             SqlCeCommand queryCommand = new SqlCeCommand();
-            queryCommand.CommandText = "SELECT * FROM filemetadata WHERE relativeNameOnServer LIKE @relativeName + '%' AND length = @length";
+            queryCommand.CommandText = "SELECT * FROM filemetadata WHERE relativeNameOnServer LIKE @relativeName + '%'";
             queryCommand.Parameters.Add("@relativeName", parentRelativeName + "/");
-            queryCommand.Parameters.Add("@length", parentRelativeName.Length + 1);
             queryCommand.Connection = localMetadataConnection;
             
             try
@@ -775,9 +775,9 @@ namespace FenbeRio
                 {
                     if (!(bool)reader["isDir"])
                     {
-                        DropBoxSyncFile childFile = new DropBoxSyncFile((long)reader["DropBoxID_PK"], new DateTime((long)reader["lastModified"]),
-                            (string)reader["relativeNameOnServer"], parent, string.Empty, (long)reader["length"], (bool)reader["isShared"], (bool)reader["onServer"],
-                            reader["clientPath"] as string, 0);
+                        DropBoxSyncFile childFile = new DropBoxSyncFile(0, new DateTime((long)reader["lastModified"]),
+                            (string)reader["relativeNameOnServer"], parent, string.Empty, (long)reader["length"], (bool)reader["isShared"], (bool)reader["isChanged"],
+                            reader["guid"] as string, 0);
                         fileList.Add(childFile);
                     }
                     else

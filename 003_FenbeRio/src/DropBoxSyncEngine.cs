@@ -35,6 +35,9 @@ namespace FenbeRio
         ICloudStorageAccessToken securityToken = null;
         #endregion
 
+        // Set by StopSync: the pass ends after the stage that is running.
+        bool stopRequested = false;
+
         #region File system Variables
         public DropBoxMetadataStore DropBoxMetadataStore;
 
@@ -154,7 +157,7 @@ namespace FenbeRio
             executeChangesBgWorker.WorkerReportsProgress = true;
 
             // The Temp folder must exist before opening or cleanup lists it.
-            NorvavexUtility.CreateLocalFolder(Path.Combine(storagePath, Constants.Temp), false);
+            JoukuuUtility.CreateLocalFolder(Path.Combine(storagePath, Constants.Temp), false);
         }
 
         #endregion
@@ -226,6 +229,11 @@ namespace FenbeRio
         /// </summary>
         void localFilesBgEnumerator_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (stopRequested)
+            {
+                executeChangesBgWorker_RunWorkerCompleted(null, null);
+                return;
+            }
             if (!SoloStart)
             {
                 if (!providerBgEnumerator.IsBusy)
@@ -278,7 +286,9 @@ namespace FenbeRio
                 entry = DropBoxMetadataStore.TryGetRow(file.RelativeName);
                 if (entry == null)
                 {
-                    newRemoteFiles.Add(file);
+                    // The old path of an item the client moved is not a new server item.
+                    if (DropBoxMetadataStore.TryGetMovedRow(file.RelativeName) == null)
+                        newRemoteFiles.Add(file);
                 }
                 else if (entry.Lmt != file.Lmt || entry.Length != file.Length)
                 {
@@ -294,7 +304,9 @@ namespace FenbeRio
         /// </summary>
         void bgEnumeratorRemote_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            if (!executeChangesBgWorker.IsBusy)
+            if (stopRequested)
+                executeChangesBgWorker_RunWorkerCompleted(null, null);
+            else if (!executeChangesBgWorker.IsBusy)
             {
                 executeChangesBgWorker.RunWorkerAsync();
             }
@@ -326,6 +338,8 @@ namespace FenbeRio
                 {
                     for (int j = 0; j < changedRemoteFiles.Count; j++)
                     {
+                        if (changedLocalFiles[i].RelativeName != changedRemoteFiles[j].RelativeName)
+                            continue;
                         if (changedLocalFiles[i].Lmt >= changedRemoteFiles[j].Lmt)
                         {
                             // Removing at j shifts the next remote entry into slot j. The
@@ -338,7 +352,8 @@ namespace FenbeRio
                         else
                         {
                             changedLocalFiles.Remove(changedLocalFiles[i]);
-                            continue;
+                            i--;
+                            break;
                         }
                     }
                 }
@@ -372,6 +387,7 @@ namespace FenbeRio
         #region Clear changplists
         protected override void clearAllChangeList()
         {
+            stopRequested = false;
             newRemoteFiles = new List<DropBoxMetadataEntry>();
             newLocalFiles = new List<DropBoxMetadataEntry>();
             oldRemoteFiles = new List<DropBoxMetadataEntry>();
@@ -477,6 +493,7 @@ namespace FenbeRio
             if (!File.Exists(str))
             {
                 flag1 = true;
+                str = flag2 ? storagePath : Path.Combine(storagePath, Constants.Temp);
             }
 
             // A new guid is always generated here, even when an old one existed, so the download
@@ -494,7 +511,7 @@ namespace FenbeRio
                     str = Path.Combine(str, guid);
                 }
 
-                NorvavexUtility.CreateLocalFolder(str, false);
+                JoukuuUtility.CreateLocalFolder(str, false);
                 str = Path.Combine(str, syncFile.FileName);
                 service.DownloadFile(((DropBoxSyncFile)syncFile).FilePath, Path.GetDirectoryName(str));
                 // Records the guid against the file so later syncs and opens find the same folder.
@@ -526,6 +543,30 @@ namespace FenbeRio
         public override SyncFolder GetSyncFolder(string relativeName)
         {
             return DropBoxMetadataStore.GetSyncFolder(relativeName);
+        }
+
+        public override SyncFile GetSyncFile(string relativeName)
+        {
+            return GetSyncFiles().Find((SyncFile x) => { return x.FilePath == relativeName; });
+        }
+
+        /// <summary>
+        /// The folder itself and every file and folder below it.
+        /// </summary>
+        public override void GetAllSubFilesAndFolders(string relativeName, out List<SyncFile> subFiles, out List<SyncFolder> subFolders)
+        {
+            DropBoxMetadataStore.GetChildrenOf(relativeName, out subFiles, out subFolders);
+            SyncFolder folder = GetSyncFolder(relativeName);
+            if (folder != null)
+                subFolders.Insert(0, folder);
+        }
+
+        /// <summary>
+        /// The files that have a local copy (a synced or a temp guid folder).
+        /// </summary>
+        public override List<SyncFile> GetGuidFiles()
+        {
+            return GetSyncFiles().FindAll((SyncFile x) => { return !string.IsNullOrEmpty(x.GuidFolder); });
         }
 
         /// <summary>
@@ -578,12 +619,14 @@ namespace FenbeRio
             var dropboxFile = syncFile as DropBoxSyncFile;
             var guid = DropBoxMetadataStore.GetFileSyncGuid(dropboxFile.FilePath);
             DropBoxMetadataStore.RemoveGuid(dropboxFile.FilePath);
+            if (string.IsNullOrEmpty(guid))
+                return;
             var path = Path.Combine(storagePath, guid);
             if (Directory.Exists(path))
             {
                 try
                 {
-                    NorvavexUtility.DeleteDirectory(path);
+                    JoukuuUtility.DeleteDirectory(path);
                 }
                 catch (Exception)
                 {
@@ -599,7 +642,7 @@ namespace FenbeRio
         {
             if (Directory.Exists(folderName))
             {
-                if (NorvavexUtility.IsHidden(folderName)) return;
+                if (JoukuuUtility.IsHidden(folderName)) return;
                 string childPath = string.Empty;
                 if (syncFolderWithoutTitle == null)
                 {
@@ -619,7 +662,7 @@ namespace FenbeRio
             else
             {   
                 //Create a folder
-                var folderPath = Path.Combine(syncFolderWithoutTitle.FolderPath, folderName).Replace('\\','/');
+                var folderPath = Path.Combine(syncFolderWithoutTitle == null ? "/" : syncFolderWithoutTitle.FolderPath, folderName).Replace('\\','/');
                 DropBoxMetadataStore.InsertDropBoxEntry(folderPath, DateTime.Now.Ticks, 0, true, false, string.Empty, true, false, string.Empty);
             }
         }
@@ -634,6 +677,7 @@ namespace FenbeRio
                 ICloudDirectoryEntry folder = service.GetFolder((Path.GetDirectoryName(key)).Replace('\\', '/'));
                 MemoryStream stream = new MemoryStream();
                 service.DownloadFile(filename, folder, stream);
+                stream.Position = 0;
                 return stream;
             }
             catch (Exception ex)
@@ -649,7 +693,7 @@ namespace FenbeRio
         public override void ClearTempFolder()
         {
             //Delete expired staging guid directories
-            string tempPath = NorvavexUtility.Combine(storagePath, Constants.Temp);
+            string tempPath = JoukuuUtility.Combine(storagePath, Constants.Temp);
             string[] dirArray = Directory.GetDirectories(tempPath);
 
             foreach (var dir in dirArray)
@@ -663,16 +707,16 @@ namespace FenbeRio
                     string[] localGuidFiles = Directory.GetFiles(dir);
 
                     // If there is no metadata file
-                    if (!File.Exists(Path.Combine(dir, guid) + ".jm"))
+                    if (!File.Exists(Path.Combine(dir, guid) + JoukuuUtility.MarkerSuffix))
                     {
-                        // Without its hidden ".jm" metadata file the folder cannot be matched
+                        // Without its hidden marker file the folder cannot be matched
                         // against recorded ticks, so it is removed.
                         _deleteDir = true;
                     }
 
                     foreach (string localFilePath in localGuidFiles)
                     {
-                        if (!NorvavexUtility.IsHidden(localFilePath))
+                        if (!JoukuuUtility.IsHidden(localFilePath))
                         {
                             FileInfo localGuidFile = new FileInfo(localFilePath);
                             // With several visible files, the last one enumerated decides the
@@ -680,8 +724,8 @@ namespace FenbeRio
                             dirLocalModTicks = localGuidFile.LastWriteTime.Ticks;
                         }
 
-                        if ((NorvavexUtility.IsHidden(localFilePath) &&
-                            Path.GetFileName(localFilePath) == Path.GetFileName(dir) + ".jm"))
+                        if ((JoukuuUtility.IsHidden(localFilePath) &&
+                            Path.GetFileName(localFilePath) == Path.GetFileName(dir) + JoukuuUtility.MarkerSuffix))
                         {
                             ClientFileMetadataManager.GetMetadata(localFilePath, out dirMetadataLenInt, out dirMetadataModTicks);
                         }
@@ -700,11 +744,12 @@ namespace FenbeRio
                         // moves on to the rest.
                         try
                         {
-                            NorvavexUtility.DeleteDirectory(dir);
+                            JoukuuUtility.DeleteDirectory(dir);
                             var file = DropBoxMetadataStore.TryGetRowWithGuid(guid);
                             // Removing the guid from the row ensures a later open downloads into a
                             // new folder.
-                            DropBoxMetadataStore.RemoveGuid(file.RelativeName);
+                            if (file != null)
+                                DropBoxMetadataStore.RemoveGuid(file.RelativeName);
                         }
                         catch (IOException)
                         {
@@ -740,7 +785,7 @@ namespace FenbeRio
         {
             BackgroundWorker b_worker;
             b_worker = new BackgroundWorker();
-            // Rescans the remote tree, then loads the content of the matching changed entry into
+            // Rescans the remote tree, then loads the content of the matching server entry into
             // syncFile.ServerStream. A login failure is reported, but the rest of the handler
             // still runs.
             b_worker.DoWork += delegate(object sender, DoWorkEventArgs e)
@@ -750,6 +795,7 @@ namespace FenbeRio
                         ICloudDirectoryEntry root = service.GetRoot();
                         if (root != null)
                         {
+                            remoteFiles = new List<DropBoxMetadataEntry>();
                             GetRemoteFolderDepthFirst(root, true);
                         }
                     }
@@ -758,21 +804,20 @@ namespace FenbeRio
                         ErrorList.Add(new SyncError(Constants.LoginError, CurrentProvider, Operation.Initialization, null));
                         handler(this, ErrorList, NotificationList, null);
                     }
-                    changedRemoteFiles = DropBoxMetadataStore.GetChangedMetadataEntry();
-                    foreach (var file in changedRemoteFiles)
+                    foreach (var file in remoteFiles)
                     {
                         if (file.RelativeName == syncFile.FilePath)
                         {
-                            ICloudDirectoryEntry folder = service.GetFolder(file.RelativeName);
+                            ICloudDirectoryEntry folder = service.GetFolder(Path.GetDirectoryName(file.RelativeName).Replace('\\', '/'));
                             MemoryStream memoryStream = new MemoryStream();
-                            service.DownloadFile(file.RelativeName, folder, memoryStream);
+                            service.DownloadFile(Path.GetFileName(file.RelativeName), folder, memoryStream);
+                            memoryStream.Position = 0;
                             syncFile.ServerStream = memoryStream;
                             break;
                         }
                     }
-                    // Restores the store's full view after working with the changed-entry view
-                    // above.
-                    DropBoxMetadataStore.SetAllMetadataViewToAllMetadata();
+                    // Reloads the store's full view.
+                    DropBoxMetadataStore.LoadOldMetadataList();
                 };
             b_worker.RunWorkerAsync();
         }
@@ -781,7 +826,7 @@ namespace FenbeRio
         {
             if (selectedFolder == null)
             {
-                return DropBoxMetadataStore.GetLayerSyncFolders("\\");
+                return DropBoxMetadataStore.GetLayerSyncFolders("/");
             }
             else
             {
@@ -826,12 +871,13 @@ namespace FenbeRio
                             if (securityToken != null)
                             {
                                 SecurityManager secManager = new SecurityManager(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\NorvavexCloud");
-                                secManager.UpdateAccount(CurrentProvider.AccountName, password, CurrentProvider, NorvavexUtility.GetByte(service.SerializeSecurityToken(securityToken)));
+                                secManager.UpdateAccount(CurrentProvider.AccountName, password, CurrentProvider, JoukuuUtility.GetByte(service.SerializeSecurityToken(securityToken)));
                             }
                         }
                         else
                         {
                             session.Flush();
+                            session.Position = 0;
                             securityToken = service.DeserializeSecurityToken(session, configuration);
                         }
                     }
@@ -893,6 +939,15 @@ namespace FenbeRio
         }
 
         /// <summary>
+        /// Ends the running pass once its current stage is done; SyncCompleted fires with the
+        /// errors so far and the changes not yet applied wait for the next pass.
+        /// </summary>
+        public override void StopSync()
+        {
+            stopRequested = true;
+        }
+
+        /// <summary>
         /// Finds locally edited copies. Each guid folder's name maps back to a relative name
         /// through the store.
         /// </summary>
@@ -900,6 +955,7 @@ namespace FenbeRio
         {
             Thread.Sleep(500);
             changedLocalFiles = new List<DropBoxMetadataEntry>();
+            DropBoxMetadataStore.LoadOldMetadataList();
 
             string[] dirArray = Directory.GetDirectories(storagePath);
 
@@ -920,7 +976,8 @@ namespace FenbeRio
                         if (relativeName != null)
                         {
                             var entry = DropBoxMetadataStore.TryGetRow(relativeName);
-                            changedLocalFiles.Add(new DropBoxMetadataEntry(entry.Id, relativeName, file.LastWriteTime.Ticks, file.Length, false, entry.IsShared, entry.IsDeleted, entry.OnServer, file.FullName, entry.IsMoved));
+                            if (entry != null)
+                                changedLocalFiles.Add(new DropBoxMetadataEntry(entry.Id, relativeName, file.LastWriteTime.Ticks, file.Length, false, entry.IsShared, entry.IsDeleted, entry.OnServer, file.FullName, entry.IsMoved));
                         }
                     }
                 }
@@ -1058,11 +1115,13 @@ namespace FenbeRio
                 string guid = DropBoxMetadataStore.GetFileSyncGuid(file.RelativeName);
                 if (!string.IsNullOrEmpty(guid))
                 {
-                    if (!Directory.Exists(NorvavexUtility.Combine(storagePath, guid)))
+                    // A synced copy lives in storagePath/<guid>, a temp copy in Temp/<guid>.
+                    string guidPath = GuidManager.IsSyncGuid(guid) ? Path.Combine(storagePath, guid) : Path.Combine(Path.Combine(storagePath, Constants.Temp), guid);
+                    if (!Directory.Exists(guidPath))
                     {
-                        Directory.CreateDirectory(Path.Combine(storagePath, guid));
+                        Directory.CreateDirectory(guidPath);
                     }
-                    string absolutePath = Path.Combine(Path.Combine(storagePath, guid), Path.GetFileName(file.RelativeName));
+                    string absolutePath = Path.Combine(guidPath, Path.GetFileName(file.RelativeName));
                     try
                     {
                         service.DownloadFile(file.RelativeName, Path.GetDirectoryName(absolutePath));
@@ -1242,7 +1301,7 @@ namespace FenbeRio
         /// </summary>
         protected override void SetProxySetting(System.Net.WebProxy webProxy)
         {
-            var proxyUri = webProxy.Address.OriginalString;
+            var proxyUri = webProxy.Address.Host + ":" + webProxy.Address.Port;
             var proxyArgs = proxyUri.Split(':');
 
             if (proxyArgs.Length < 2)
@@ -1298,7 +1357,7 @@ namespace FenbeRio
             StringBuilder builder = new StringBuilder();
             foreach (string segment in segments)
             {
-                builder.AppendFormat(Constants.PathSegmentFormat, NorvavexUtility.RemoveIllegalChar(segment));
+                builder.AppendFormat(Constants.PathSegmentFormat, JoukuuUtility.RemoveIllegalChar(segment));
             }
             // Drops the last character the format appends after the final segment. With no
             // segments appended, this would fail on an empty builder.
@@ -1313,7 +1372,7 @@ namespace FenbeRio
 
             foreach (var d in dirArray)
             {
-                if (!NorvavexUtility.IsHidden(d))
+                if (!JoukuuUtility.IsHidden(d))
                 {
                     string tempPath = Path.Combine(prefixPath, Path.GetFileName(d)).Replace('\\', '/');
                     // A folder's row is inserted before recursing, so parent rows exist ahead of
@@ -1327,10 +1386,10 @@ namespace FenbeRio
 
             foreach (var f in fileArray)
             {
-                if (!NorvavexUtility.IsHidden(f))
+                if (!JoukuuUtility.IsHidden(f))
                 {
                     string tempPath = Path.Combine(prefixPath, Path.GetFileName(f)).Replace('\\', '/');
-                    DropBoxMetadataStore.InsertDropBoxEntry(tempPath, DateTime.Now.Ticks, 0, false, false, string.Empty, true, false, f);
+                    DropBoxMetadataStore.InsertDropBoxEntry(tempPath, new FileInfo(f).LastWriteTime.Ticks, new FileInfo(f).Length, false, false, string.Empty, true, false, f);
                 }
             }
         }

@@ -298,6 +298,13 @@ namespace FenbeRio
         }
         #endregion "Guid folder name"
 
+        #region "Server stream"
+        /// <summary>
+        /// Get and set the file's content as last loaded from the server
+        /// </summary>
+        public Stream ServerStream { get; set; }
+        #endregion "Server stream"
+
         #region "Sync Guid"
         /// <summary>
         /// Check whether the file is sync or not

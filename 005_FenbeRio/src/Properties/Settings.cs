@@ -19,5 +19,22 @@ namespace FenbeRio.Properties
         {
             get { return ((string)(this["PriroLor_ValidateNorvavexPlus_ValidateNorvavexPlus"])); }
         }
+
+        /// <summary>
+        /// Box download address; {0} is the sign-in token, {1} the file id.
+        /// </summary>
+        [System.Configuration.ApplicationScopedSettingAttribute()]
+        [System.Configuration.DefaultSettingValueAttribute("http://localhost:48733/api/1.0/download/{0}/{1}")]
+        public string BoxDownloadUrl
+        {
+            get { return ((string)(this["BoxDownloadUrl"])); }
+        }
+
+        [System.Configuration.ApplicationScopedSettingAttribute()]
+        [System.Configuration.DefaultSettingValueAttribute("http://localhost:48733/api/1.0/auth")]
+        public string BoxSignInUrl
+        {
+            get { return ((string)(this["BoxSignInUrl"])); }
+        }
     }
 }
