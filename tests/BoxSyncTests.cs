@@ -174,8 +174,14 @@ namespace FenbeRio.Tests
             Assert.Equal(copy, account.Engine.GetFileInGuidFolder(Path.Combine(tmp, guid)));
             Assert.Throws<Win32Exception>(() => account.Engine.OpenFile(File(account, t), false));
             Assert.Equal(guid, File(account, t).GuidFolder);
+            // A guid folder whose copy is gone gets a fresh download into a new folder.
+            System.IO.File.Delete(copy);
+            Assert.Throws<Win32Exception>(() => account.Engine.OpenFile(File(account, t), false));
+            guid = File(account, t).GuidFolder;
+            copy = Path.Combine(tmp, guid, "t.txt");
+            Assert.Equal("temp copy", System.IO.File.ReadAllText(copy));
             Assert.Throws<Win32Exception>(() => account.Engine.OpenFile(File(account, v), false));
-            Assert.Equal(2, Directory.GetDirectories(tmp).Length);
+            Assert.Equal(3, Directory.GetDirectories(tmp).Length);
 
             using (Stream stream = account.Engine.GetServerStream(t.ToString()))
                 Assert.Equal("temp copy", new StreamReader(stream).ReadToEnd());

@@ -893,6 +893,8 @@ namespace FenbeRio
             if (!File.Exists(path))
             {
                 sdirty = true;
+                // A guid folder whose file is gone gives no path: download under the base again.
+                path = selected ? storagePath : Path.Combine(storagePath, "tmp");
             }
 
             // A new guid folder is made under the chosen base. The kind of guid, synced or not,
