@@ -1054,7 +1054,7 @@ namespace FenbeRio
             {
                 BoxNetSyncFolder folder = syncFolder as BoxNetSyncFolder;
                 this.BoxNetMetadataStore.InsertBoxNetEntry(System.Guid.NewGuid().ToString(),
-                        syncFolder == null ? "0" : folder.Id,
+                        syncFolder == null ? StorageProvider.DefaultFolderId : folder.Id,
                         0L,
                         0L,
                         true,

@@ -1389,7 +1389,8 @@ namespace FenbeRio
                 if (!JoukuuUtility.IsHidden(f))
                 {
                     string tempPath = Path.Combine(prefixPath, Path.GetFileName(f)).Replace('\\', '/');
-                    DropBoxMetadataStore.InsertDropBoxEntry(tempPath, new FileInfo(f).LastWriteTime.Ticks, new FileInfo(f).Length, false, false, string.Empty, true, false, f);
+                    FileInfo info = new FileInfo(f);
+                    DropBoxMetadataStore.InsertDropBoxEntry(tempPath, info.LastWriteTime.Ticks, info.Length, false, false, string.Empty, true, false, f);
                 }
             }
         }
