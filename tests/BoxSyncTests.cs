@@ -122,6 +122,11 @@ namespace FenbeRio.Tests
             Assert.Null(File(account, gone));
             Assert.Null(File(account, y));
             Assert.Empty(account.Store.GetChangedMetadataEntry());
+
+            account.Engine.ClientInsertFolder(Path.Combine(account.Work, "Later"), null);
+            account.Engine.ClientMoveFileAndFolder(keep.ToString(), account.Store.GetChangedMetadataEntry().Single().Id);
+            Assert.Empty(account.Sync(true));
+            Assert.Equal(keep, account.Child(account.Root("Later", true), "k.txt", false));
         }
 
         [Fact]

@@ -155,6 +155,13 @@ namespace FenbeRio.Tests
             Assert.Equal(new[] { "/Trip/Sub/Deep/d.txt", "/Trip/Sub/c.txt" }, DropBoxAccount.Paths(files));
             Assert.Equal(new[] { "/Trip/Sub", "/Trip/Sub/Deep" }, DropBoxAccount.Paths(folders));
             Assert.Equal(3 + 4 + 1 + 2 + 5, engine.GetStorageSize());
+
+            SyncFolder trip = engine.GetSyncFolder("/Trip");
+            ((SyncFolder)trip.Clone()).FolderPath = "/Elsewhere";
+            Assert.Equal("/Trip", trip.FolderPath);
+            SyncFile x = engine.GetSyncFile("/x.pdf");
+            ((SyncFile)x.Clone()).FileIsChecked = true;
+            Assert.False(x.FileIsChecked);
         }
 
         [Fact]
@@ -195,6 +202,9 @@ namespace FenbeRio.Tests
             List<SyncFolder> folders;
             engine.QueryFilesAndFolders(null, null, null, out files, out folders);
             Assert.Equal(new[] { "/Sub" }, DropBoxAccount.Paths(folders));
+
+            engine.DropBoxMetadataStore.RenameDropBoxEntry("/Trip", "/Tour");
+            Assert.Equal("/Trip/a.txt", engine.DropBoxMetadataStore.GetChangedMetadataEntry().Single(e => e.RelativeName == "/Tour/a.txt").OriRelativeName);
         }
     }
 }

@@ -49,9 +49,18 @@ namespace FenbeRio
 
             // Table creation is left to the subclass and runs only when the lookup finds no
             // matching row.
-            if (!DoesTableExist())
+            try
             {
-                initializeTable();
+                if (!DoesTableExist())
+                {
+                    initializeTable();
+                }
+            }
+            catch
+            {
+                // No caller gets the store to close it later, so the connection closes here.
+                localMetadataConnection.Close();
+                throw;
             }
         }
       

@@ -102,7 +102,7 @@ namespace FenbeRio
                 // not carried into the snapshot.
                 oldMetadataList.Add(new BoxNetMetadataEntry((string)sqlReader["Id"], (string)sqlReader["DirId"], (long)sqlReader["Lmt"], (string)sqlReader["Name"],
                     (bool)sqlReader["IsDir"], (bool)sqlReader["IsShared"], (bool)sqlReader["IsDeleted"], (bool)sqlReader["OnServer"],
-                    (string)sqlReader["ClientPath"], (bool)sqlReader["IsMoved"]));
+                    sqlReader["ClientPath"] as string, (bool)sqlReader["IsMoved"]));
             }
         }
 
@@ -163,7 +163,7 @@ namespace FenbeRio
             {
                 return (new BoxNetMetadataEntry((string)sqlReader["Id"], (string)sqlReader["DirId"], (long)sqlReader["Lmt"], (string)sqlReader["Name"],
                 (bool)sqlReader["IsDir"], (bool)sqlReader["IsShared"], (bool)sqlReader["IsDeleted"], (bool)sqlReader["OnServer"],
-                (string)sqlReader["ClientPath"], (bool)sqlReader["IsMoved"]));
+                sqlReader["ClientPath"] as string, (bool)sqlReader["IsMoved"]));
             }
             return null;
         }
@@ -353,7 +353,7 @@ namespace FenbeRio
             {
                 BoxNetMetadataEntry entry = new BoxNetMetadataEntry((string)sqlReader["Id"], (string)sqlReader["DirId"], (long)sqlReader["Lmt"],
                     (string)sqlReader["Name"], (bool)sqlReader["IsDir"], (bool)sqlReader["IsShared"], (bool)sqlReader["IsDeleted"],
-                    (bool)sqlReader["OnServer"], (string)sqlReader["ClientPath"], (bool)sqlReader["IsMoved"]);
+                    (bool)sqlReader["OnServer"], sqlReader["ClientPath"] as string, (bool)sqlReader["IsMoved"]);
                 entryList.Add(entry);
             }
             return entryList;
@@ -402,7 +402,7 @@ namespace FenbeRio
                 {
                     entry = new BoxNetMetadataEntry((string)sqlReader["Id"], (string)sqlReader["DirId"], (long)sqlReader["Lmt"], (string)sqlReader["Name"],
                 (bool)sqlReader["IsDir"], (bool)sqlReader["IsShared"], (bool)sqlReader["IsDeleted"], (bool)sqlReader["OnServer"],
-                (string)sqlReader["ClientPath"], (bool)sqlReader["IsMoved"]);
+                sqlReader["ClientPath"] as string, (bool)sqlReader["IsMoved"]);
                 }
                 return entry;
             }
@@ -773,7 +773,8 @@ namespace FenbeRio
                     if (parentId != StorageProvider.DefaultFolderId)
                     {
                         var parent = TryGetRow(parentId);
-                        parentPath = parent.Name;
+                        if (parent != null)
+                            parentPath = parent.Name;
                     }
 
                     BoxNetSyncFolder folder = new BoxNetSyncFolder((string)reader["Id"], (string)reader["DirId"], (string)reader["Name"],

@@ -227,7 +227,10 @@ namespace FenbeRio
             else
             {
                 ErrorList.Add(new SyncError("Failed to get the server metadata.", CurrentProvider, Operation.GetProviderMetadata, null));
-                this.SyncCompleted(this, ErrorList, NotificationList, null);
+                // The pass ends here: the execute worker does not start and report a second time.
+                e.Cancel = true;
+                if (this.SyncCompleted != null)
+                    this.SyncCompleted(this, ErrorList, NotificationList, null);
             }
 
         }
@@ -244,7 +247,7 @@ namespace FenbeRio
                 executeChangesBgWorker_RunWorkerCompleted(null, null);
                 return;
             }
-            if (!executeChangesBgWorker.IsBusy)
+            if (!e.Cancelled && !executeChangesBgWorker.IsBusy)
             {
                 executeChangesBgWorker.RunWorkerAsync();
             }
@@ -773,7 +776,9 @@ namespace FenbeRio
                     type = ArcSync.Primitives.ObjectType.Folder;
                 else
                     type = ArcSync.Primitives.ObjectType.File;
-                ArcSync.Statuses.MoveObjectStatus response = arcClient.MoveObject(long.Parse(entry.Id), type, long.Parse(entry.DirId));
+                // The parent ID is read from the store row: a folder created earlier in this pass
+                // has its server ID there by now.
+                ArcSync.Statuses.MoveObjectStatus response = arcClient.MoveObject(long.Parse(entry.Id), type, long.Parse(BoxNetMetadataStore.TryGetRow(entry.Id).DirId));
                 if (response == ArcSync.Statuses.MoveObjectStatus.Ok)
                 {
                     BoxNetMetadataStore.ResetFlags(entry.Id);
@@ -1504,7 +1509,7 @@ namespace FenbeRio
         /// <summary>
         /// Tries up to three times. When the token is missing, a new one is fetched and saved with
         /// the account. A TimestampInvalid reply clears the token, so the next attempt fetches a
-        /// fresh one.
+        /// fresh one. When no attempt gets an Ok reply, the failure is reported as for an error.
         /// </summary>
         protected override bool InitializeService()
         {
@@ -1522,7 +1527,7 @@ namespace FenbeRio
                     ArcSync.Primitives.GetFolderStructureResponse response = arcClient.GetRootFolderStructure(ArcSync.Primitives.RetrieveFolderStructureOptions.NoFiles);
                     if (response.Status == ArcSync.Statuses.GetAccountTreeStatus.Ok)
                     {
-                        break;
+                        return true;
                     }
                     else if (response.Status == ArcSync.Statuses.GetAccountTreeStatus.TimestampInvalid)
                     {
@@ -1530,7 +1535,7 @@ namespace FenbeRio
                     }
                 }
 
-                return true;
+                throw new InvalidOperationException("The server refused all three attempts.");
             }
             catch (Exception e)
             {

@@ -65,7 +65,7 @@ namespace FenbeRio
             {
                 DropBoxMetadataEntry entry = new DropBoxMetadataEntry(reader["DropBoxID_PK"].ToString(), (string)reader["relativeNameOnServer"],
                     (long)reader["lastModified"], (long)reader["length"], (bool)reader["isDir"], (bool)reader["isShared"],
-                    (bool)reader["isDeleted"], (bool)reader["onServer"], (string)reader["clientPath"], (bool)reader["isMoved"]);
+                    (bool)reader["isDeleted"], (bool)reader["onServer"], reader["clientPath"] as string, (bool)reader["isMoved"]);
                 // The "as" cast turns a DBNull original name into null. GetDeletedEntry relies on
                 // that null to mean "no pending rename or move".
                 entry.OriRelativeName = reader["OriRelativeName"] as string;
@@ -251,7 +251,8 @@ namespace FenbeRio
                         + " WHERE relativeNameOnServer=@oldRelativeName";
                     updateCommand2.Parameters.Add("@newRelativeName", newname);
                     updateCommand2.Parameters.Add("@oldRelativeName", (string)reader2["relativeNameOnServer"]);
-                    updateCommand2.Parameters.Add("@oriRelativeName", (string)reader2["OriRelativeName"]);
+                    // A child with no original name of its own records its pre-rename name.
+                    updateCommand2.Parameters.Add("@oriRelativeName", reader2["OriRelativeName"] as string ?? (string)reader2["relativeNameOnServer"]);
                     updateCommand2.Connection = localMetadataConnection;
                     updateCommand2.ExecuteNonQuery();
                 }
@@ -522,7 +523,7 @@ namespace FenbeRio
                 {
                     entry = new DropBoxMetadataEntry(reader["DropBoxID_PK"].ToString(), (string)reader["relativeNameOnServer"],
                         (long)reader["lastModified"], (long)reader["length"], (bool)reader["isDir"], (bool)reader["isShared"],
-                        (bool)reader["isDeleted"], (bool)reader["onServer"], (string)reader["clientPath"], (bool)reader["isMoved"]);
+                        (bool)reader["isDeleted"], (bool)reader["onServer"], reader["clientPath"] as string, (bool)reader["isMoved"]);
                 }
                 return entry;
             }
@@ -679,7 +680,7 @@ namespace FenbeRio
             {
                 DropBoxMetadataEntry entry = new DropBoxMetadataEntry(reader["DropBoxID_PK"].ToString(), (string)reader["relativeNameOnServer"],
                     (long)reader["lastModified"], (long)reader["length"], (bool)reader["isDir"], (bool)reader["isShared"],
-                    (bool)reader["isDeleted"], (bool)reader["onServer"], (string)reader["clientPath"], (bool)reader["isMoved"]);
+                    (bool)reader["isDeleted"], (bool)reader["onServer"], reader["clientPath"] as string, (bool)reader["isMoved"]);
                 // Null here means the entry has no pending rename or move.
                 entry.OriRelativeName = reader["OriRelativeName"] as string;
                 changedList.Add(entry);

@@ -67,7 +67,7 @@ namespace FenbeRio
 
         #region Sorting Comparisons
         /// <summary>
-        /// Orders entries by path length alone, shortest first. A parent path is always shorter
+        /// Orders entries by server path length, shortest first. A parent path is always shorter
         /// than its children's, so parents sort ahead of them. Paths of equal length compare as 0
         /// and keep no defined order.
         /// </summary>
@@ -75,11 +75,11 @@ namespace FenbeRio
        {
            try
            {
-                   if (doc1.ClientPath.Length == doc2.ClientPath.Length)
+                   if (doc1.RelativeName.Length == doc2.RelativeName.Length)
                    {
                        return 0;
                    }
-                   else if (doc1.ClientPath.Length < doc2.ClientPath.Length)
+                   else if (doc1.RelativeName.Length < doc2.RelativeName.Length)
                    {
                        return -1;
                    }
@@ -206,7 +206,8 @@ namespace FenbeRio
         /// </summary>
         private void localFilesBgEnumerator_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            handler(this, ErrorList, NotificationList, e.UserState as UploadedSignal);
+            if (handler != null)
+                handler(this, ErrorList, NotificationList, e.UserState as UploadedSignal);
         }
 
         #endregion
@@ -266,7 +267,10 @@ namespace FenbeRio
             catch
             {
                 ErrorList.Add(new SyncError(Constants.LoginError, CurrentProvider, Operation.Initialization, null));
-                handler(this, ErrorList, NotificationList, null);
+                // The pass ends here: the execute stage does not start and report a second time.
+                e.Cancel = true;
+                if (handler != null)
+                    handler(this, ErrorList, NotificationList, null);
             }
         }
 
@@ -306,7 +310,7 @@ namespace FenbeRio
         {
             if (stopRequested)
                 executeChangesBgWorker_RunWorkerCompleted(null, null);
-            else if (!executeChangesBgWorker.IsBusy)
+            else if (!e.Cancelled && !executeChangesBgWorker.IsBusy)
             {
                 executeChangesBgWorker.RunWorkerAsync();
             }
@@ -802,7 +806,8 @@ namespace FenbeRio
                     catch
                     {
                         ErrorList.Add(new SyncError(Constants.LoginError, CurrentProvider, Operation.Initialization, null));
-                        handler(this, ErrorList, NotificationList, null);
+                        if (handler != null)
+                            handler(this, ErrorList, NotificationList, null);
                     }
                     foreach (var file in remoteFiles)
                     {

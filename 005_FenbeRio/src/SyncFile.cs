@@ -105,8 +105,9 @@ namespace FenbeRio
         /// <param name="e">parameter e type of PropertyChangedEventArgs</param>
         public void OnPropertyChanged(PropertyChangedEventArgs e)
         {
-            if (_propertyChanged != null)
-                _propertyChanged(this, e);
+            PropertyChangedEventHandler handler = _propertyChanged;
+            if (handler != null)
+                handler(this, e);
         }
         #endregion "public event PropertyChangedEventHandler PropertyChanged"
 
@@ -322,7 +323,9 @@ namespace FenbeRio
         /// <returns>Cloned object</returns>
         public virtual object Clone()
         {
-            SyncFile sf = this;
+            // A copy of its own: changing it leaves this object and its listeners untouched.
+            SyncFile sf = (SyncFile)this.MemberwiseClone();
+            sf._propertyChanged = null;
             return sf;
         }
         #endregion "Clone"

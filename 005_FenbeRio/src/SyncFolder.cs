@@ -77,8 +77,9 @@ namespace FenbeRio
         /// <param name="e">parameter e type of PropertyChangedEventArgs</param>
         public void OnPropertyChanged(PropertyChangedEventArgs e)
         {
-            if (_propertyChanged != null)
-                _propertyChanged(this, e);
+            PropertyChangedEventHandler handler = _propertyChanged;
+            if (handler != null)
+                handler(this, e);
         }
         #endregion "public event PropertyChangedEventHandler PropertyChanged"
 
@@ -192,7 +193,9 @@ namespace FenbeRio
         #region "Clone"
         public object Clone()
         {
-            SyncFolder sf = this;
+            // A copy of its own: changing it leaves this object and its listeners untouched.
+            SyncFolder sf = (SyncFolder)this.MemberwiseClone();
+            sf._propertyChanged = null;
             return sf;
         }
         #endregion "Clone"
