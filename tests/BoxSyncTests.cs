@@ -249,6 +249,13 @@ namespace FenbeRio.Tests
             account.Server.DeleteObject(t, ObjectType.File);
             Assert.Equal(Operation.Update, Assert.Single(account.Sync()).Operation);
             Assert.Equal("u edit", System.IO.File.ReadAllText(account.ServerPath("u.txt")));
+
+            // A copy deleted by hand from its guid folder does not stop the local pass.
+            System.IO.File.Delete(Path.Combine(storage, uGuid, "u.txt"));
+            System.IO.File.WriteAllText(Path.Combine(account.Work, "n.txt"), "n");
+            account.Engine.ClientInsertFile(Path.Combine(account.Work, "n.txt"), "0");
+            Assert.Empty(account.Sync());
+            Assert.NotEqual(-1, account.Root("n.txt", false));
         }
 
         [Fact]

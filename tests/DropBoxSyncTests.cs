@@ -193,6 +193,15 @@ namespace FenbeRio.Tests
             Assert.Empty(account.Sync());
             Assert.Equal("client edit s", File.ReadAllText(account.Remote("s.txt")));
             Assert.Equal(13, account.Engine.GetSyncFile("/s.txt").Length);
+
+            // The losing local edit is the last one, and a server change follows its own.
+            account.Write(remote, "older client edit");
+            File.SetLastWriteTime(remote, DateTime.Now.AddMinutes(-5));
+            account.Write(account.Remote("remote.txt"), "newer server edit");
+            account.Write(account.Remote("s.txt"), "server edit after it");
+            Assert.Empty(account.Sync());
+            Assert.Equal("newer server edit", File.ReadAllText(remote));
+            Assert.Equal("server edit after it", File.ReadAllText(s));
         }
     
 
