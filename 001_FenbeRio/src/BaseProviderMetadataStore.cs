@@ -59,7 +59,7 @@ namespace FenbeRio
             catch
             {
                 // No caller gets the store to close it later, so the connection closes here.
-                localMetadataConnection.Close();
+                CloseStoreConnection();
                 throw;
             }
         }

@@ -229,8 +229,7 @@ namespace FenbeRio
                 ErrorList.Add(new SyncError("Failed to get the server metadata.", CurrentProvider, Operation.GetProviderMetadata, null));
                 // The pass ends here: the execute worker does not start and report a second time.
                 e.Cancel = true;
-                if (this.SyncCompleted != null)
-                    this.SyncCompleted(this, ErrorList, NotificationList, null);
+                executeChangesBgWorker_RunWorkerCompleted(null, null);
             }
 
         }

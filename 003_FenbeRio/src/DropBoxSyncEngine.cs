@@ -269,8 +269,7 @@ namespace FenbeRio
                 ErrorList.Add(new SyncError(Constants.LoginError, CurrentProvider, Operation.Initialization, null));
                 // The pass ends here: the execute stage does not start and report a second time.
                 e.Cancel = true;
-                if (handler != null)
-                    handler(this, ErrorList, NotificationList, null);
+                executeChangesBgWorker_RunWorkerCompleted(null, null);
             }
         }
 
@@ -806,8 +805,7 @@ namespace FenbeRio
                     catch
                     {
                         ErrorList.Add(new SyncError(Constants.LoginError, CurrentProvider, Operation.Initialization, null));
-                        if (handler != null)
-                            handler(this, ErrorList, NotificationList, null);
+                        executeChangesBgWorker_RunWorkerCompleted(null, null);
                     }
                     foreach (var file in remoteFiles)
                     {
