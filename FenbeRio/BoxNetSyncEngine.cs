@@ -7,7 +7,6 @@ using System.Threading;
 using System.ComponentModel;
 using System.Data.SqlServerCe;
 using System.Data;
-using ArcSync = BoxSync.Core;
 
 namespace FenbeRio
 {
@@ -25,7 +24,7 @@ namespace FenbeRio
         /// </summary>
         AutoResetEvent m_ChangesCommittedEvent = new AutoResetEvent(false);
         AutoResetEvent m_ChangesCommittedEvent1 = new AutoResetEvent(false);
-        private ArcSync.BoxManager arcClient;
+        private BoxSync.Core.BoxManager boxClient;
         private string token;
         public BoxNetMetadataStore BoxNetMetadataStore;
         List<BoxNetMetadataEntry> dataEntry;
@@ -214,9 +213,9 @@ namespace FenbeRio
         /// </summary>
         void providerBgEnumerator_DoWork(object sender, DoWorkEventArgs e)
         {
-            ArcSync.Primitives.GetFolderStructureResponse response =
-                arcClient.GetRootFolderStructure(ArcSync.Primitives.RetrieveFolderStructureOptions.OneLevel);
-            if (response.Status == ArcSync.Statuses.GetAccountTreeStatus.Ok)
+            BoxSync.Core.Primitives.GetFolderStructureResponse response =
+                boxClient.GetRootFolderStructure(BoxSync.Core.Primitives.RetrieveFolderStructureOptions.OneLevel);
+            if (response.Status == BoxSync.Core.Statuses.GetAccountTreeStatus.Ok)
             {
                 dataEntry = new List<BoxNetMetadataEntry>();
 
@@ -256,10 +255,10 @@ namespace FenbeRio
         /// Walks the server tree depth-first and fetches each child folder with a separate request.
         /// The root folder itself is not added; its children get the root ID as DirId.
         /// </summary>
-        private void getSPMetadata(ArcSync.Primitives.Folder folder, bool isAncestorShared)
+        private void getSPMetadata(BoxSync.Core.Primitives.Folder folder, bool isAncestorShared)
         {
             bool shared;
-            foreach (ArcSync.Primitives.Folder childFolder in folder.Folders)
+            foreach (BoxSync.Core.Primitives.Folder childFolder in folder.Folders)
             {
                 // A folder counts as shared when it or any ancestor is shared. That value is
                 // passed down to the whole subtree.
@@ -282,13 +281,13 @@ namespace FenbeRio
                     )
                 );
 
-                ArcSync.Primitives.GetFolderStructureResponse response =
-                    arcClient.GetFolderStructure(childFolder.ID, ArcSync.Primitives.RetrieveFolderStructureOptions.OneLevel);
+                BoxSync.Core.Primitives.GetFolderStructureResponse response =
+                    boxClient.GetFolderStructure(childFolder.ID, BoxSync.Core.Primitives.RetrieveFolderStructureOptions.OneLevel);
 
                 getSPMetadata(response.Folder, shared);
             }
 
-            foreach (ArcSync.Primitives.File file in folder.Files)
+            foreach (BoxSync.Core.Primitives.File file in folder.Files)
             {
                 // A file counts as shared when it or any ancestor folder is shared.
                 dataEntry.Add(
@@ -456,8 +455,8 @@ namespace FenbeRio
                 {
                     // entry.DirId may already hold a server ID. findChildFileAndFolder rewrites a
                     // child's DirId as soon as its parent is created.
-                    ArcSync.Primitives.CreateFolderResponse response = arcClient.CreateFolder(Path.GetFileName(entry.ClientPath), long.Parse(entry.DirId), false);
-                    if (response.Status == ArcSync.Statuses.CreateFolderStatus.Created)
+                    BoxSync.Core.Primitives.CreateFolderResponse response = boxClient.CreateFolder(Path.GetFileName(entry.ClientPath), long.Parse(entry.DirId), false);
+                    if (response.Status == BoxSync.Core.Statuses.CreateFolderStatus.Created)
                     {
                         // The local GUID id is swapped for the server ID. After this, ResetFlags
                         // and the progress signal use the server ID, while the signal still names
@@ -489,20 +488,20 @@ namespace FenbeRio
                     continue;
                 try
                 {
-                    ArcSync.Primitives.UploadFileResponse response1 = null;
+                    BoxSync.Core.Primitives.UploadFileResponse response1 = null;
                     // The parent ID is read from the store row, not from the list entry.
                     BoxNetMetadataEntry item2 = this.BoxNetMetadataStore.TryGetRow(entry.Id);
                     using (Stream stream = File.OpenRead(entry.ClientPath))
                     {
                         string dirID = item2.DirId;
-                        response1 = arcClient.AddFile(entry.ClientPath,long.Parse(dirID), false, stream);
+                        response1 = boxClient.AddFile(entry.ClientPath,long.Parse(dirID), false, stream);
                     }
-                    if (response1.Status == ArcSync.Statuses.UploadFileStatus.Uploaded)
+                    if (response1.Status == BoxSync.Core.Statuses.UploadFileStatus.Uploaded)
                     {
                         // One file is uploaded per call, so the first pair in the response is
                         // taken as that file.
-                        KeyValuePair<ArcSync.Primitives.File, ArcSync.Primitives.UploadFileError> pair1 = response1.UploadedFileStatus.First<KeyValuePair<ArcSync.Primitives.File, ArcSync.Primitives.UploadFileError>>();
-                        ArcSync.Primitives.File file = pair1.Key;
+                        KeyValuePair<BoxSync.Core.Primitives.File, BoxSync.Core.Primitives.UploadFileError> pair1 = response1.UploadedFileStatus.First<KeyValuePair<BoxSync.Core.Primitives.File, BoxSync.Core.Primitives.UploadFileError>>();
+                        BoxSync.Core.Primitives.File file = pair1.Key;
                         BoxNetMetadataStore.CommitId(entry.Id, file.ID.ToString());
 
                         BoxNetMetadataStore.ResetFlags(file.ID.ToString());
@@ -537,17 +536,17 @@ namespace FenbeRio
 
             try
             {
-                ArcSync.Primitives.UploadFileResponse response1 = null;
+                BoxSync.Core.Primitives.UploadFileResponse response1 = null;
                 BoxNetMetadataEntry item2 = this.BoxNetMetadataStore.TryGetRow(entry.Id);
                 using (Stream stream = File.OpenRead(entry.ClientPath))
                 {
                     string dirID = item2.DirId;
-                    response1 = arcClient.AddFile(entry.ClientPath, long.Parse(dirID), false, stream);
+                    response1 = boxClient.AddFile(entry.ClientPath, long.Parse(dirID), false, stream);
                 }
-                if (response1.Status == ArcSync.Statuses.UploadFileStatus.Uploaded)
+                if (response1.Status == BoxSync.Core.Statuses.UploadFileStatus.Uploaded)
                 {
-                    KeyValuePair<ArcSync.Primitives.File, ArcSync.Primitives.UploadFileError> pair1 = response1.UploadedFileStatus.First<KeyValuePair<ArcSync.Primitives.File, ArcSync.Primitives.UploadFileError>>();
-                    ArcSync.Primitives.File file = pair1.Key;
+                    KeyValuePair<BoxSync.Core.Primitives.File, BoxSync.Core.Primitives.UploadFileError> pair1 = response1.UploadedFileStatus.First<KeyValuePair<BoxSync.Core.Primitives.File, BoxSync.Core.Primitives.UploadFileError>>();
+                    BoxSync.Core.Primitives.File file = pair1.Key;
                     BoxNetMetadataStore.CommitId(entry.Id, file.ID.ToString());
                     BoxNetMetadataStore.ResetFlags(file.ID.ToString());
                 }
@@ -629,7 +628,7 @@ namespace FenbeRio
             if (spChanges == null || spChanges.Count == 0)
                 return;
 
-            ArcSync.Primitives.OverwriteFileResponse response = null;
+            BoxSync.Core.Primitives.OverwriteFileResponse response = null;
             foreach (BoxNetMetadataEntry entry in spChanges)
             {
                 response = null;
@@ -647,7 +646,7 @@ namespace FenbeRio
                     File.SetAttributes(tempfilepath, FileAttributes.Hidden);
                     using (Stream localFileStream = File.OpenRead(tempfilepath))
                     {
-                        response = arcClient.OverwriteFile(entry.ClientPath, long.Parse(entry.Id), localFileStream);
+                        response = boxClient.OverwriteFile(entry.ClientPath, long.Parse(entry.Id), localFileStream);
                     }
                 }
                 catch (Exception e)
@@ -655,14 +654,14 @@ namespace FenbeRio
                     ErrorList.Add(new SyncError("Failed to upload the lastest file to the server.", CurrentProvider, Operation.Update, Path.GetFileName(entry.ClientPath)));
                 }
 
-                if (response != null && response.Status == ArcSync.Statuses.OverwriteFileStatus.Overwritten)
+                if (response != null && response.Status == BoxSync.Core.Statuses.OverwriteFileStatus.Overwritten)
                 {
                     BoxNetMetadataStore.ResetFlags(entry.Id);
                     ClientFileMetadataManager.UpdateMetadata(BoxNetMetadataStore.GetFileSyncGuid(entry.Id), entry.ClientPath);
                     // The server's time and size are read back into the store after the overwrite.
                     // Without this, the next comparison would treat the upload as a server change
                     // and download the file again.
-                    ArcSync.Primitives.File file = arcClient.GetFileInfo(long.Parse(entry.Id)).File;
+                    BoxSync.Core.Primitives.File file = boxClient.GetFileInfo(long.Parse(entry.Id)).File;
                     BoxNetMetadataStore.UpdateBoxNetEntry(file.ID.ToString(), file.Updated.Value.Ticks, file.Size, file.Name, (bool)file.IsShared);
                 }
                 else
@@ -770,15 +769,15 @@ namespace FenbeRio
 
             foreach (BoxNetMetadataEntry entry in spMoveChanges)
             {
-                ArcSync.Primitives.ObjectType type;
+                BoxSync.Core.Primitives.ObjectType type;
                 if (entry.IsDir)
-                    type = ArcSync.Primitives.ObjectType.Folder;
+                    type = BoxSync.Core.Primitives.ObjectType.Folder;
                 else
-                    type = ArcSync.Primitives.ObjectType.File;
+                    type = BoxSync.Core.Primitives.ObjectType.File;
                 // The parent ID is read from the store row: a folder created earlier in this pass
                 // has its server ID there by now.
-                ArcSync.Statuses.MoveObjectStatus response = arcClient.MoveObject(long.Parse(entry.Id), type, long.Parse(BoxNetMetadataStore.TryGetRow(entry.Id).DirId));
-                if (response == ArcSync.Statuses.MoveObjectStatus.Ok)
+                BoxSync.Core.Statuses.MoveObjectStatus response = boxClient.MoveObject(long.Parse(entry.Id), type, long.Parse(BoxNetMetadataStore.TryGetRow(entry.Id).DirId));
+                if (response == BoxSync.Core.Statuses.MoveObjectStatus.Ok)
                 {
                     BoxNetMetadataStore.ResetFlags(entry.Id);
                 }
@@ -1208,13 +1207,13 @@ namespace FenbeRio
         /// </summary>
         private bool deleteObjectFromServer(string id, string name, bool isDir)
         {
-            ArcSync.Primitives.ObjectType type;
+            BoxSync.Core.Primitives.ObjectType type;
             if (isDir)
-                type = ArcSync.Primitives.ObjectType.Folder;
+                type = BoxSync.Core.Primitives.ObjectType.Folder;
             else
-                type = ArcSync.Primitives.ObjectType.File;
-            ArcSync.Statuses.DeleteObjectStatus response = arcClient.DeleteObject(long.Parse(id), type);
-            if (response == ArcSync.Statuses.DeleteObjectStatus.Ok)
+                type = BoxSync.Core.Primitives.ObjectType.File;
+            BoxSync.Core.Statuses.DeleteObjectStatus response = boxClient.DeleteObject(long.Parse(id), type);
+            if (response == BoxSync.Core.Statuses.DeleteObjectStatus.Ok)
                 return true;
             else
             {
@@ -1227,13 +1226,13 @@ namespace FenbeRio
                     {
                         // The result of this folder lookup is not used; a refused folder delete
                         // always reports false.
-                        arcClient.GetFolderStructure(long.Parse(id), ArcSync.Primitives.RetrieveFolderStructureOptions.OneLevel);
+                        boxClient.GetFolderStructure(long.Parse(id), BoxSync.Core.Primitives.RetrieveFolderStructureOptions.OneLevel);
                     }
                     else
                     {
                         try
                         {
-                            arcClient.GetFileInfo(long.Parse(id));
+                            boxClient.GetFileInfo(long.Parse(id));
                         }
                         catch (Exception e)
                         {
@@ -1247,13 +1246,13 @@ namespace FenbeRio
 
         private bool renameObjectFromServer(long id, string name, bool isDir)
         {
-            ArcSync.Primitives.ObjectType type;
+            BoxSync.Core.Primitives.ObjectType type;
             if (isDir)
-                type = ArcSync.Primitives.ObjectType.Folder;
+                type = BoxSync.Core.Primitives.ObjectType.Folder;
             else
-                type = ArcSync.Primitives.ObjectType.File;
-            ArcSync.Statuses.RenameObjectStatus response = arcClient.RenameObject(id, type, name);
-            if (response == ArcSync.Statuses.RenameObjectStatus.Ok)
+                type = BoxSync.Core.Primitives.ObjectType.File;
+            BoxSync.Core.Statuses.RenameObjectStatus response = boxClient.RenameObject(id, type, name);
+            if (response == BoxSync.Core.Statuses.RenameObjectStatus.Ok)
                 return true;
             else
             {
@@ -1373,7 +1372,7 @@ namespace FenbeRio
         /// shareOption 0 means a public share; any other value sends a private email share. A
         /// non-success status throws, so callers must catch it.
         /// </summary>
-        public void ShareWith(IEnumerable<ShareUser> shareUsers, string id, int shareOption, string body, ArcSync.Primitives.ObjectType type)
+        public void ShareWith(IEnumerable<ShareUser> shareUsers, string id, int shareOption, string body, BoxSync.Core.Primitives.ObjectType type)
         {
             string[] emails = new string[shareUsers.Count()];
             for (int i = 0; i < shareUsers.Count(); i++)
@@ -1386,14 +1385,14 @@ namespace FenbeRio
             body = body + "\n*This email was sent via JoukuuDrive Sync Client.";
             if (shareOption == 0)//public
             {
-                ArcSync.Primitives.PublicShareResponse response = this.arcClient.PublicShare(long.Parse(id), type, null, body, emails);
-                if (response.Status != ArcSync.Statuses.PublicShareStatus.Shared)
+                BoxSync.Core.Primitives.PublicShareResponse response = this.boxClient.PublicShare(long.Parse(id), type, null, body, emails);
+                if (response.Status != BoxSync.Core.Statuses.PublicShareStatus.Shared)
                     throw new Exception("Box.net said that the operation cannot be completed. This could be due to network unavailable or the service is unavailable at the moment.");
             }
             else//email
             {
-                ArcSync.Statuses.PrivateShareStatus response = this.arcClient.PrivateShare(long.Parse(id), type, null, body, emails, true);
-                if (response != ArcSync.Statuses.PrivateShareStatus.Ok)
+                BoxSync.Core.Statuses.PrivateShareStatus response = this.boxClient.PrivateShare(long.Parse(id), type, null, body, emails, true);
+                if (response != BoxSync.Core.Statuses.PrivateShareStatus.Ok)
                     throw new Exception("Box.net said that the operation cannot be completed. This could be due to network unavailable or the service is unavailable at the moment.");
             }
         }
@@ -1522,13 +1521,13 @@ namespace FenbeRio
                         SecurityManager securityManager = new SecurityManager(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\JoukuuC");
                         securityManager.UpdateAccount(CurrentProvider.AccountName, password, CurrentProvider, JoukuuUtility.GetByte(token));
                     }
-                    arcClient = new ArcSync.BoxManager("YOUR_BOX_API_KEY", "YOUR_BOX_API_SECRET", webProxy, token);
-                    ArcSync.Primitives.GetFolderStructureResponse response = arcClient.GetRootFolderStructure(ArcSync.Primitives.RetrieveFolderStructureOptions.NoFiles);
-                    if (response.Status == ArcSync.Statuses.GetAccountTreeStatus.Ok)
+                    boxClient = new BoxSync.Core.BoxManager("YOUR_BOX_API_KEY", "YOUR_BOX_API_SECRET", webProxy, token);
+                    BoxSync.Core.Primitives.GetFolderStructureResponse response = boxClient.GetRootFolderStructure(BoxSync.Core.Primitives.RetrieveFolderStructureOptions.NoFiles);
+                    if (response.Status == BoxSync.Core.Statuses.GetAccountTreeStatus.Ok)
                     {
                         return true;
                     }
-                    else if (response.Status == ArcSync.Statuses.GetAccountTreeStatus.TimestampInvalid)
+                    else if (response.Status == BoxSync.Core.Statuses.GetAccountTreeStatus.TimestampInvalid)
                     {
                         token = null;
                     }
