@@ -23,7 +23,7 @@ namespace FenbeRio
         /// count reaches insertsCount.
         /// </summary>
         AutoResetEvent m_ChangesCommittedEvent = new AutoResetEvent(false);
-        AutoResetEvent m_ChangesCommittedEvent1 = new AutoResetEvent(false);
+        AutoResetEvent m_AllChangesCommittedEvent = new AutoResetEvent(false);
         private BoxSync.Core.BoxManager boxClient;
         private string token;
         public BoxNetMetadataStore BoxNetMetadataStore;
@@ -77,7 +77,7 @@ namespace FenbeRio
             // from insertToSP therefore reaches listeners early, carrying the UploadedSignal as
             // UserState.
             executeChangesBgWorker.ProgressChanged +=
-                new ProgressChangedEventHandler(localFilesBgEnumerator_DoWork);
+                new ProgressChangedEventHandler(executeChangesBgWorker_ProgressChanged);
             executeChangesBgWorker.WorkerReportsProgress = true;
             // The "tmp" folder must exist up front. The local scan and ClearTempFolder list it, and
             // OpenFile downloads non-synced files into it.
@@ -90,7 +90,7 @@ namespace FenbeRio
         /// Raised on the UI-side progress callback. The UserState is the UploadedSignal passed to
         /// ReportProgress, or null.
         /// </summary>
-        void localFilesBgEnumerator_DoWork(object sender, ProgressChangedEventArgs e)
+        void executeChangesBgWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             this.SyncCompleted(this, base.ErrorList, base.NotificationList, e.UserState as UploadedSignal);
         }
@@ -400,7 +400,7 @@ namespace FenbeRio
             // all items have been inserted, signal the thread that is waiting
             if (insertsCount == itemsInsertedSoFar)
             {
-                m_ChangesCommittedEvent1.Set();
+                m_AllChangesCommittedEvent.Set();
             }
         }
 
@@ -441,7 +441,7 @@ namespace FenbeRio
                 delegate(BoxNetMetadataEntry node1, BoxNetMetadataEntry node2) { return getSPDepth(node1, node2); }
                 );
             m_ChangesCommittedEvent.Reset();
-            m_ChangesCommittedEvent1.Reset();
+            m_AllChangesCommittedEvent.Reset();
             insertCount = 10;
             itemsInsertedSoFar = 0;
             insertsCount = spInserts.Count;
@@ -857,13 +857,13 @@ namespace FenbeRio
             string folderGuid = GetFileSyncGuid(syncFile);
 
             bool selected = false;
-            bool sdirty = false;
+            bool needsDownload = false;
 
             if (string.IsNullOrEmpty(folderGuid))
             {
                 //not synchronized
                 path = Path.Combine(storagePath, "tmp");
-                sdirty = true;
+                needsDownload = true;
             }
             else if (GuidManager.IsSyncGuid(folderGuid))
             {
@@ -875,7 +875,7 @@ namespace FenbeRio
                 else
                 {
                     path = storagePath;
-                    sdirty = true;
+                    needsDownload = true;
                 }
                 selected = true;
             }
@@ -889,13 +889,13 @@ namespace FenbeRio
                 else
                 {
                     path = Path.Combine(storagePath, "tmp");
-                    sdirty = true;
+                    needsDownload = true;
                 }
             }
 
             if (!File.Exists(path))
             {
-                sdirty = true;
+                needsDownload = true;
                 // A guid folder whose file is gone gives no path: download under the base again.
                 path = selected ? storagePath : Path.Combine(storagePath, "tmp");
             }
@@ -903,7 +903,7 @@ namespace FenbeRio
             // A new guid folder is made under the chosen base. The kind of guid, synced or not,
             // follows the file's current state. The file is streamed down, then the guid is stored
             // so later lookups find this copy.
-            if (sdirty)
+            if (needsDownload)
             {
                 if (selected)
                 {
@@ -1100,16 +1100,16 @@ namespace FenbeRio
 
             string[] folders = Directory.GetDirectories(tempfolder);
             bool isGarbage;
-            long localLastModicationTime, metadataLastModicationTime, localLastModificationTimeInMetadata;
+            long localLastModificationTime, lastModificationTimeInMetadata, lengthInMetadata;
             string folderName;
             string[] files;
             FileInfo file;
             foreach (string folder in folders)
             {
                 isGarbage = false;
-                localLastModicationTime = 0;
-                metadataLastModicationTime = 0;
-                localLastModificationTimeInMetadata = 0;
+                localLastModificationTime = 0;
+                lastModificationTimeInMetadata = 0;
+                lengthInMetadata = 0;
                 folderName = Path.GetFileName(folder);
                 files = Directory.GetFiles(folder);
                 // The marker file is named after its folder. For example, tmp/G must contain
@@ -1123,16 +1123,16 @@ namespace FenbeRio
                     if (!JoukuuUtility.IsHidden(clientFile))
                     {
                         file = new FileInfo(clientFile);
-                        localLastModicationTime = file.LastWriteTime.Ticks;
+                        localLastModificationTime = file.LastWriteTime.Ticks;
                     }
                     else if (JoukuuUtility.IsHidden(clientFile) && Path.GetFileName(clientFile) == Path.GetFileName(folder) + "._#hidden")
                     {
-                        ClientFileMetadataManager.GetMetadata(clientFile, out localLastModificationTimeInMetadata, out metadataLastModicationTime);
+                        ClientFileMetadataManager.GetMetadata(clientFile, out lengthInMetadata, out lastModificationTimeInMetadata);
                     }
                 }
-                // With no visible file, localLastModicationTime stays 0 and the folder always
+                // With no visible file, localLastModificationTime stays 0 and the folder always
                 // counts as garbage.
-                if (localLastModicationTime <= metadataLastModicationTime)
+                if (localLastModificationTime <= lastModificationTimeInMetadata)
                 {
                     isGarbage = true;
                 }
@@ -1352,8 +1352,8 @@ namespace FenbeRio
             {
                 WebClient webClient = new WebClient();
 
-                byte[] imageData = webClient.DownloadData(string.Format(Properties.Settings.Default.BoxDownloadUrl, token, id));
-                using (var stream = new MemoryStream(imageData))
+                byte[] fileData = webClient.DownloadData(string.Format(Properties.Settings.Default.BoxDownloadUrl, token, id));
+                using (var stream = new MemoryStream(fileData))
                 {
                     success = InsertFile(stream, destPathFileName, false, lastModified);
                 }

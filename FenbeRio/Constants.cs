@@ -38,6 +38,6 @@ namespace FenbeRio
     public static class DropBoxConstants
     {
         public const string DropBoxAppKey = "YOUR_DROPBOX_APP_KEY";
-        public const string DropBoxAppBase = "YOUR_DROPBOX_APP_SECRET";
+        public const string DropBoxAppSecret = "YOUR_DROPBOX_APP_SECRET";
     }
 }

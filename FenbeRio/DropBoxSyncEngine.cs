@@ -24,7 +24,7 @@ namespace FenbeRio
 
         #region Provider Variables
 
-        string appBase = DropBoxConstants.DropBoxAppBase;
+        string appSecret = DropBoxConstants.DropBoxAppSecret;
         string appKey = DropBoxConstants.DropBoxAppKey;
         Stream session = null;
 
@@ -153,7 +153,7 @@ namespace FenbeRio
             executeChangesBgWorker.DoWork += new DoWorkEventHandler(executeChangesBgWorker_DoWork);
             executeChangesBgWorker.WorkerSupportsCancellation = true;
             executeChangesBgWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(executeChangesBgWorker_RunWorkerCompleted);
-            executeChangesBgWorker.ProgressChanged += new ProgressChangedEventHandler(localFilesBgEnumerator_ProgressChanged);
+            executeChangesBgWorker.ProgressChanged += new ProgressChangedEventHandler(executeChangesBgWorker_ProgressChanged);
             executeChangesBgWorker.WorkerReportsProgress = true;
 
             // The Temp folder must exist before opening or cleanup lists it.
@@ -170,29 +170,29 @@ namespace FenbeRio
             // the newer value.
             add
             {
-                SyncCompletedHandler handler2;
-                SyncCompletedHandler handler1 = this.handler;
+                SyncCompletedHandler comparand;
+                SyncCompletedHandler current = this.handler;
                 do
                 {
-                    handler2 = handler1;
-                    SyncCompletedHandler value1 = (SyncCompletedHandler)Delegate.Combine(handler2, value);
-                    handler1 = System.Threading.Interlocked.CompareExchange<SyncCompletedHandler>(ref this.handler, value1, handler2);
+                    comparand = current;
+                    SyncCompletedHandler updated = (SyncCompletedHandler)Delegate.Combine(comparand, value);
+                    current = System.Threading.Interlocked.CompareExchange<SyncCompletedHandler>(ref this.handler, updated, comparand);
                 }
-                while (handler1 != handler2);
+                while (current != comparand);
             }
             // Same compare-and-swap retry as add, so concurrent unsubscribes never lose each
             // other's changes.
             remove
             {
-                SyncCompletedHandler handler2;
-                SyncCompletedHandler handler1 = this.handler;
+                SyncCompletedHandler comparand;
+                SyncCompletedHandler current = this.handler;
                 do
                 {
-                    handler2 = handler1;
-                    SyncCompletedHandler value1 = (SyncCompletedHandler)Delegate.Remove(handler2, value);
-                    handler1 = System.Threading.Interlocked.CompareExchange<SyncCompletedHandler>(ref this.handler, value1, handler2);
+                    comparand = current;
+                    SyncCompletedHandler updated = (SyncCompletedHandler)Delegate.Remove(comparand, value);
+                    current = System.Threading.Interlocked.CompareExchange<SyncCompletedHandler>(ref this.handler, updated, comparand);
                 }
-                while (handler1 != handler2);
+                while (current != comparand);
             }
         }
         #endregion
@@ -204,7 +204,7 @@ namespace FenbeRio
         /// Upload progress is reported through the SyncCompleted handler with an UploadedSignal
         /// carried in the user state.
         /// </summary>
-        private void localFilesBgEnumerator_ProgressChanged(object sender, ProgressChangedEventArgs e)
+        private void executeChangesBgWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             if (handler != null)
                 handler(this, ErrorList, NotificationList, e.UserState as UploadedSignal);
@@ -448,16 +448,16 @@ namespace FenbeRio
         /// </summary>
         public override string OpenFile(SyncFile syncFile, bool openWith)
         {
-            string str, guid;
-            // flag1 means a fresh download into a new guid folder is needed. flag2 means the new
-            // guid must be a synced one.
-            bool flag1=false, flag2=false;
+            string localPath, guid;
+            // needsDownload means a fresh download into a new guid folder is needed. selected
+            // means the new guid must be a synced one.
+            bool needsDownload=false, selected=false;
 
             guid = GetFileSyncGuid(syncFile);
             if (String.IsNullOrEmpty(guid)) // Scenario 1: Non-Synced GUID
             {
-                str = Path.Combine(storagePath, Constants.Temp); ;
-                flag1 = true;
+                localPath = Path.Combine(storagePath, Constants.Temp); ;
+                needsDownload = true;
             }
             else
             {
@@ -465,65 +465,65 @@ namespace FenbeRio
                 {
                     if (Directory.Exists(Path.Combine(storagePath, guid)))
                     {
-                        str = Path.Combine(storagePath, guid);
-                        str = GetFileInGuidFolder(str);
+                        localPath = Path.Combine(storagePath, guid);
+                        localPath = GetFileInGuidFolder(localPath);
                     }
                     else
                     {
-                        str = storagePath;
-                        flag1 = true;
+                        localPath = storagePath;
+                        needsDownload = true;
                     }
-                    flag2 = true;
+                    selected = true;
                 }
                 else // Scenario 3: Non-Synced GUID but guid is not empty
                 {
                     string path = Path.Combine(Path.Combine(storagePath, Constants.Temp), guid);
                     if (Directory.Exists(path))
                     {
-                        str = Path.Combine(Path.Combine(storagePath, Constants.Temp), guid);
-                        str = GetFileInGuidFolder(str);
+                        localPath = Path.Combine(Path.Combine(storagePath, Constants.Temp), guid);
+                        localPath = GetFileInGuidFolder(localPath);
                     }
                     else
                     {
-                        str = Path.Combine(storagePath, Constants.Temp);
-                        flag1 = true;
+                        localPath = Path.Combine(storagePath, Constants.Temp);
+                        needsDownload = true;
                     }
                 }
             }
 
             // This also catches a guid folder that exists but has no file in it, which forces a
             // fresh download.
-            if (!File.Exists(str))
+            if (!File.Exists(localPath))
             {
-                flag1 = true;
-                str = flag2 ? storagePath : Path.Combine(storagePath, Constants.Temp);
+                needsDownload = true;
+                localPath = selected ? storagePath : Path.Combine(storagePath, Constants.Temp);
             }
 
             // A new guid is always generated here, even when an old one existed, so the download
             // goes into a folder no stale copy occupies.
-            if (flag1)
+            if (needsDownload)
             {
-                if (flag2)
+                if (selected)
                 {
                     guid = GuidManager.GenSyncedGuid();
-                    str = Path.Combine(str, guid);
+                    localPath = Path.Combine(localPath, guid);
                 }
                 else
                 {
                     guid = GuidManager.GenNonSyncedGuid();
-                    str = Path.Combine(str, guid);
+                    localPath = Path.Combine(localPath, guid);
                 }
 
-                JoukuuUtility.CreateLocalFolder(str, false);
-                str = Path.Combine(str, syncFile.FileName);
-                service.DownloadFile(((DropBoxSyncFile)syncFile).FilePath, Path.GetDirectoryName(str));
+                JoukuuUtility.CreateLocalFolder(localPath, false);
+                localPath = Path.Combine(localPath, syncFile.FileName);
+                service.DownloadFile(((DropBoxSyncFile)syncFile).FilePath, Path.GetDirectoryName(localPath));
                 // Records the guid against the file so later syncs and opens find the same folder.
                 DropBoxMetadataStore.SetGuid(guid, ((DropBoxSyncFile)syncFile).FilePath);
 
-                ClientFileMetadataManager.SetMetadata(str, guid);
+                ClientFileMetadataManager.SetMetadata(localPath, guid);
             }
 
-            if (File.Exists(str))
+            if (File.Exists(localPath))
             {
                 if (openWith)
                 {
@@ -532,15 +532,15 @@ namespace FenbeRio
                     startInfo.UseShellExecute = true;
                     startInfo.WindowStyle = ProcessWindowStyle.Normal;
                     // Windows "Open with" dialog for the downloaded file.
-                    startInfo.Arguments = "shell32.dll,OpenAs_RunDLL " + str;
+                    startInfo.Arguments = "shell32.dll,OpenAs_RunDLL " + localPath;
                     Process.Start(startInfo);
                 }
                 else
                 {
-                    Process.Start(str);
+                    Process.Start(localPath);
                 }
             }
-            return str;
+            return localPath;
         }
 
         public override SyncFolder GetSyncFolder(string relativeName)
@@ -786,12 +786,11 @@ namespace FenbeRio
 
         public override void SynchronizeFile(SyncFile syncFile)
         {
-            BackgroundWorker b_worker;
-            b_worker = new BackgroundWorker();
+            BackgroundWorker worker = new BackgroundWorker();
             // Rescans the remote tree, then loads the content of the matching server entry into
             // syncFile.ServerStream. A login failure is reported, but the rest of the handler
             // still runs.
-            b_worker.DoWork += delegate(object sender, DoWorkEventArgs e)
+            worker.DoWork += delegate(object sender, DoWorkEventArgs e)
                 {
                     try
                     {
@@ -822,7 +821,7 @@ namespace FenbeRio
                     // Reloads the store's full view.
                     DropBoxMetadataStore.LoadOldMetadataList();
                 };
-            b_worker.RunWorkerAsync();
+            worker.RunWorkerAsync();
         }
 
         public override List<SyncFolder> GetSyncFolders(SyncFolder selectedFolder)
@@ -854,7 +853,7 @@ namespace FenbeRio
             service = new CloudStorage();
             credentials = new DropBoxCredentials();
             credentials.ConsumerKey = appKey;
-            credentials.ConsumerSecret = appBase;
+            credentials.ConsumerSecret = appSecret;
             configuration = DropBoxConfiguration.GetStandardConfiguration();
 
             for (int attempt = 3; attempt > 0; attempt--)
@@ -1083,8 +1082,8 @@ namespace FenbeRio
                 {
                     try
                     {
-                        string val = Path.GetDirectoryName(file.RelativeName).Replace(Constants.BackSlash, Constants.WEB_SLASH);
-                        var remFile = service.UploadFile(file.ClientPath, service.GetFolder(val));
+                        string parentPath = Path.GetDirectoryName(file.RelativeName).Replace(Constants.BackSlash, Constants.WEB_SLASH);
+                        var remFile = service.UploadFile(file.ClientPath, service.GetFolder(parentPath));
                         if (remFile != null)
                         {
                             DropBoxMetadataStore.ResetFlags(file.RelativeName);
@@ -1170,9 +1169,9 @@ namespace FenbeRio
                         // The server's own timestamp and length are re-read after upload and
                         // stored, so the next remote scan does not report this upload as a remote
                         // change.
-                        var tobeServerFile = service.GetFile(file.RelativeName, null);
+                        var serverFile = service.GetFile(file.RelativeName, null);
                         ClientFileMetadataManager.UpdateMetadata(DropBoxMetadataStore.GetFileSyncGuid(file.RelativeName), file.ClientPath);
-                        DropBoxMetadataStore.UpdateDropBoxEntry(file.RelativeName, tobeServerFile.Modified.Ticks, tobeServerFile.Length, true);
+                        DropBoxMetadataStore.UpdateDropBoxEntry(file.RelativeName, serverFile.Modified.Ticks, serverFile.Length, true);
                     }
                 }
                 catch (Exception)

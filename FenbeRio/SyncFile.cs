@@ -72,10 +72,10 @@ namespace FenbeRio
                 do
                 {
                     comparand = handler;
-                    PropertyChangedEventHandler value2 = (PropertyChangedEventHandler)Delegate.Combine(comparand, value);
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Combine(comparand, value);
 
                     handler = System.Threading.Interlocked.CompareExchange<PropertyChangedEventHandler>(
-                        ref this._propertyChanged, value2, comparand);
+                        ref this._propertyChanged, updated, comparand);
                 }
                 while (handler != comparand);
             }
@@ -90,10 +90,10 @@ namespace FenbeRio
                 do
                 {
                     comparand = handler;
-                    PropertyChangedEventHandler value2 = (PropertyChangedEventHandler)Delegate.Remove(comparand, value);
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Remove(comparand, value);
 
                     handler = System.Threading.Interlocked.CompareExchange<PropertyChangedEventHandler>(
-                        ref this._propertyChanged, value2, comparand);
+                        ref this._propertyChanged, updated, comparand);
                 }
                 while (handler != comparand);
             }
