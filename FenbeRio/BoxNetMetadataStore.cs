@@ -315,8 +315,8 @@ namespace FenbeRio
         public void MarkDeleteBoxNetEntry(string id)
         {
             SqlCeCommand sqlCeMD = new SqlCeCommand();
-            sqlCeMD.CommandText = @"update MetadataEntry set IsDeleted = @onServer, IsChanged = @isChanged where Id = @Id";
-            sqlCeMD.Parameters.Add("@onServer", true);
+            sqlCeMD.CommandText = @"update MetadataEntry set IsDeleted = @isDeleted, IsChanged = @isChanged where Id = @Id";
+            sqlCeMD.Parameters.Add("@isDeleted", true);
             sqlCeMD.Parameters.Add("@isChanged", true);
             sqlCeMD.Parameters.Add("@Id", id);
             sqlCeMD.Connection = localMetadataConnection;
@@ -474,8 +474,8 @@ namespace FenbeRio
                 }
             }
 
-            Category folder = JoukuuUtility.GetCategory(CategoryObjects.enumFile + extension);
-            switch (folder)
+            Category category = JoukuuUtility.GetCategory(CategoryObjects.enumFile + extension);
+            switch (category)
             {
                 case Category.Document: categoryId = CategoryObjects.Document.Id; break;
                 case Category.Image: categoryId = CategoryObjects.Image.Id; break;
@@ -550,17 +550,17 @@ namespace FenbeRio
         public void CommitId(string tempId, string finalId)
         {
             var cmd = new SqlCeCommand();
-            cmd.CommandText = "update MetadataEntry set Id = @tempId, OnServer = @OnServer where Id = @finalId";
-            cmd.Parameters.Add("@tempId", finalId);
-            cmd.Parameters.Add("@finalId", tempId);
+            cmd.CommandText = "update MetadataEntry set Id = @finalId, OnServer = @OnServer where Id = @tempId";
+            cmd.Parameters.Add("@finalId", finalId);
+            cmd.Parameters.Add("@tempId", tempId);
             cmd.Parameters.Add("@OnServer", true);
             cmd.Connection = localMetadataConnection;
             cmd.ExecuteNonQuery();
 
             var cmdd = new SqlCeCommand();
-            cmdd.CommandText = "update MetadataEntry set DirId = @tempId where DirId = @finalId";
-            cmdd.Parameters.Add("@finalId", tempId);
-            cmdd.Parameters.Add("@tempId", finalId);
+            cmdd.CommandText = "update MetadataEntry set DirId = @finalId where DirId = @tempId";
+            cmdd.Parameters.Add("@tempId", tempId);
+            cmdd.Parameters.Add("@finalId", finalId);
             cmdd.Connection = localMetadataConnection;
             cmdd.ExecuteNonQuery();
         }
@@ -687,8 +687,8 @@ namespace FenbeRio
         internal string GetIdByGuid(string guid)
         {
             SqlCeCommand sqlCeMD = new SqlCeCommand();
-            sqlCeMD.CommandText = "select Id from MetadataEntry where Guid = @clientPath";
-            sqlCeMD.Parameters.Add("@clientPath", guid);
+            sqlCeMD.CommandText = "select Id from MetadataEntry where Guid = @guid";
+            sqlCeMD.Parameters.Add("@guid", guid);
             sqlCeMD.Connection = localMetadataConnection;
             var value = sqlCeMD.ExecuteScalar();
             if (value == null)

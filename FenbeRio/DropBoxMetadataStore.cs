@@ -17,11 +17,11 @@ namespace FenbeRio
         /// <summary>
         /// Provider handed to every file and folder object this store builds.
         /// </summary>
-        StorageProvider parent;
+        StorageProvider provider;
         public DropBoxMetadataStore(string metadataPath, StorageProvider provider)
             : base(metadataPath)
         {
-            parent = provider;
+            this.provider = provider;
         }
 
         protected override void initializeTable()
@@ -420,7 +420,7 @@ namespace FenbeRio
 
             // The slash count of the requested folder sets the depth that a direct child must
             // have.
-            int pathStatus = JoukuuUtility.CountChar(path, '/');
+            int pathDepth = JoukuuUtility.CountChar(path, '/');
 
             SqlCeCommand queryCommand = new SqlCeCommand();
             if (path != null)
@@ -452,12 +452,12 @@ namespace FenbeRio
                 // slashes, and the folder's own row is also excluded.
                 if (path == "/" && JoukuuUtility.CountChar((string)reader["relativeNameOnServer"], '/') != 1)//send directly child only
                     continue;
-                else if (path != "/" && (path == (string)reader["relativeNameOnServer"] || JoukuuUtility.CountChar((string)reader["relativeNameOnServer"], '/') != pathStatus + 1))//send directly child only
+                else if (path != "/" && (path == (string)reader["relativeNameOnServer"] || JoukuuUtility.CountChar((string)reader["relativeNameOnServer"], '/') != pathDepth + 1))//send directly child only
                     continue;
 
                 if ((bool)reader["isDir"])
                 {
-                    folders.Add(new DropBoxSyncFolder((string)reader["relativeNameOnServer"], parent, false,
+                    folders.Add(new DropBoxSyncFolder((string)reader["relativeNameOnServer"], provider, false,
                         (long)reader["lastModified"], (bool)reader["isShared"]));
                 }
                 else
@@ -470,7 +470,7 @@ namespace FenbeRio
                     {
                         files.Add(new DropBoxSyncFile(0, 
                             new DateTime((long)reader["lastModified"]), (string)reader["relativeNameOnServer"],
-                            parent, fileExtension, (long)reader["length"], (bool)reader["isShared"], (bool)reader["isChanged"],
+                            provider, fileExtension, (long)reader["length"], (bool)reader["isShared"], (bool)reader["isChanged"],
                             reader["guid"] as string,
                             fileCategory));
                     }                    
@@ -548,7 +548,7 @@ namespace FenbeRio
                 {
                     DropBoxSyncFile syncFile = new DropBoxSyncFile(0,
                             new DateTime((long)reader["lastModified"]), (string)reader["relativeNameOnServer"],
-                            parent, string.Empty, (long)reader["length"], (bool)reader["isShared"],
+                            provider, string.Empty, (long)reader["length"], (bool)reader["isShared"],
                             (bool)reader["isChanged"], reader["guid"] as string, 0);
                     returnList.Add(syncFile);
                 }
@@ -564,7 +564,7 @@ namespace FenbeRio
         public override List<SyncFolder> GetLayerSyncFolders(string relativeName)
         {
             // The parent's slash count sets the depth a direct child must have.
-            int relativeNameStatus = JoukuuUtility.CountChar(relativeName, '/');
+            int relativeNameDepth = JoukuuUtility.CountChar(relativeName, '/');
             List<SyncFolder> returnList = new List<SyncFolder>();
 
             SqlCeCommand queryCommand = new SqlCeCommand();
@@ -605,10 +605,10 @@ namespace FenbeRio
                         if (JoukuuUtility.CountChar((string)reader["relativeNameOnServer"], '/') != 1)//send directly child only
                             continue;
                     }
-                    else if (relativeName == (string)reader["relativeNameOnServer"] || JoukuuUtility.CountChar((string)reader["relativeNameOnServer"], '/') != relativeNameStatus + 1)//send directly child only
+                    else if (relativeName == (string)reader["relativeNameOnServer"] || JoukuuUtility.CountChar((string)reader["relativeNameOnServer"], '/') != relativeNameDepth + 1)//send directly child only
                         continue;
 
-                    DropBoxSyncFolder folder = new DropBoxSyncFolder((string)reader["relativeNameOnServer"], parent, false,
+                    DropBoxSyncFolder folder = new DropBoxSyncFolder((string)reader["relativeNameOnServer"], provider, false,
                         (long)reader["lastModified"], (bool)reader["isShared"]);
                     returnList.Add(folder);
                 }
@@ -639,7 +639,7 @@ namespace FenbeRio
 
                 while (reader.Read())
                 {
-                    DropBoxSyncFolder folder = new DropBoxSyncFolder((string)reader["relativeNameOnServer"], parent, false,
+                    DropBoxSyncFolder folder = new DropBoxSyncFolder((string)reader["relativeNameOnServer"], provider, false,
                         (long)reader["lastModified"], (bool)reader["isShared"]);
                     returnList.Add(folder);
                 }
@@ -734,7 +734,7 @@ namespace FenbeRio
                 // Null means no usable folder row.
                 try
                 {
-                    folder = new DropBoxSyncFolder((string)reader["relativeNameOnServer"], parent, false,
+                    folder = new DropBoxSyncFolder((string)reader["relativeNameOnServer"], provider, false,
                         (long)reader["lastModified"], (bool)reader["isShared"]);
                     return folder;
                 }
@@ -777,13 +777,13 @@ namespace FenbeRio
                     if (!(bool)reader["isDir"])
                     {
                         DropBoxSyncFile childFile = new DropBoxSyncFile(0, new DateTime((long)reader["lastModified"]),
-                            (string)reader["relativeNameOnServer"], parent, string.Empty, (long)reader["length"], (bool)reader["isShared"], (bool)reader["isChanged"],
+                            (string)reader["relativeNameOnServer"], provider, string.Empty, (long)reader["length"], (bool)reader["isShared"], (bool)reader["isChanged"],
                             reader["guid"] as string, 0);
                         fileList.Add(childFile);
                     }
                     else
                     {
-                        DropBoxSyncFolder childFolder = new DropBoxSyncFolder((string)reader["relativeNameOnServer"], parent, false,
+                        DropBoxSyncFolder childFolder = new DropBoxSyncFolder((string)reader["relativeNameOnServer"], provider, false,
                         (long)reader["lastModified"], (bool)reader["isShared"]);
                         folderList.Add(childFolder);
                     }
@@ -797,8 +797,6 @@ namespace FenbeRio
 
         public override void SearchFileAndFolderEntry(string searchString, SyncFolder parentFolder, out List<SyncFile> fileList, out List<SyncFolder> folderList)
         {
-            // This local shadows the parent field; within this method it refers to the searched
-            // folder, not the storage provider.
             DropBoxSyncFolder parent = parentFolder as DropBoxSyncFolder;
             fileList = new List<SyncFile>();
             folderList = new List<SyncFolder>();

@@ -389,9 +389,9 @@ namespace FenbeRio
 				{
 					// The Type column is passed in as the starting mimetype. GetCategory replaces
 					// it from the file extension only when it is empty.
-					string fileName = (string)reader["Type"];
+					string mimetype = (string)reader["Type"];
 					int categoryID;
-					this.GetCategory((string)reader["FileName"], ref fileName, out categoryID);
+					this.GetCategory((string)reader["FileName"], ref mimetype, out categoryID);
 
 					if (category != null)
 					{
@@ -404,7 +404,7 @@ namespace FenbeRio
 					(long)reader["LMT"],
 					Path.Combine(localPath,(String)reader["FileName"]),
 					storageProvider,
-					fileName,
+					mimetype,
 					(long)reader["Length"],
 					(Boolean)reader["IsShared"],
 					(Boolean)reader["IsChanged"],
@@ -507,11 +507,11 @@ namespace FenbeRio
 			{
 				try
 				{
-					string partentid = (string)reader["ParentID"];
+					string parentId = (string)reader["ParentID"];
 					string localpath = string.Empty;
-					if (!String.IsNullOrEmpty(partentid))
+					if (!String.IsNullOrEmpty(parentId))
 					{
-						GoogleDocsMetadataEntry entry = TryGetRow(partentid);
+						GoogleDocsMetadataEntry entry = TryGetRow(parentId);
 						localpath = entry.FileName;
 					}
 					GoogleDocsSyncFile newFile = new GoogleDocsSyncFile((String)reader["ResourceID"],
@@ -576,11 +576,11 @@ namespace FenbeRio
 			{
 				try
 				{
-					string partentid = (string)reader["ParentID"];
+					string parentId = (string)reader["ParentID"];
 					string localpath = string.Empty;
-					if (!String.IsNullOrEmpty(partentid))
+					if (!String.IsNullOrEmpty(parentId))
 					{
-						GoogleDocsMetadataEntry entry = TryGetRow(partentid);
+						GoogleDocsMetadataEntry entry = TryGetRow(parentId);
 						if (entry != null)
 						{
 							localpath = entry.FileName;
@@ -727,10 +727,10 @@ namespace FenbeRio
 		/// </summary>
 		internal string LookupGuid(string resourceId)
 		{
-			string queryText = @"SELECT GUID FROM BackupTable WHERE ResourceID = (SELECT ParentID FROM BackupTable WHERE ResourceID =@GUID)";
+			string queryText = @"SELECT GUID FROM BackupTable WHERE ResourceID = (SELECT ParentID FROM BackupTable WHERE ResourceID =@ResourceID)";
 			SqlCeCommand command = new SqlCeCommand();
 			command.CommandText = queryText;
-			command.Parameters.Add("@GUID", resourceId);
+			command.Parameters.Add("@ResourceID", resourceId);
 			command.Connection = localMetadataConnection;
 			object obGuid = command.ExecuteScalar();
 			if (obGuid == null) return null;
