@@ -393,8 +393,7 @@ namespace FenbeRio
             sqlCeMD.CommandText = "select * from MetadataEntry where Guid = @GuidFolder";
             sqlCeMD.Parameters.Add("@GuidFolder", guid);
             sqlCeMD.Connection = localMetadataConnection;
-            SqlCeDataReader sqlReader = null;
-            sqlReader = sqlCeMD.ExecuteReader();
+            SqlCeDataReader sqlReader = sqlCeMD.ExecuteReader();
             if (sqlReader != null)
             {
                 BoxNetMetadataEntry entry = null;

@@ -488,20 +488,18 @@ namespace FenbeRio
                     continue;
                 try
                 {
-                    BoxSync.Core.Primitives.UploadFileResponse response1 = null;
+                    BoxSync.Core.Primitives.UploadFileResponse response = null;
                     // The parent ID is read from the store row, not from the list entry.
-                    BoxNetMetadataEntry item2 = this.BoxNetMetadataStore.TryGetRow(entry.Id);
+                    BoxNetMetadataEntry row = this.BoxNetMetadataStore.TryGetRow(entry.Id);
                     using (Stream stream = File.OpenRead(entry.ClientPath))
                     {
-                        string dirID = item2.DirId;
-                        response1 = boxClient.AddFile(entry.ClientPath,long.Parse(dirID), false, stream);
+                        response = boxClient.AddFile(entry.ClientPath,long.Parse(row.DirId), false, stream);
                     }
-                    if (response1.Status == BoxSync.Core.Statuses.UploadFileStatus.Uploaded)
+                    if (response.Status == BoxSync.Core.Statuses.UploadFileStatus.Uploaded)
                     {
                         // One file is uploaded per call, so the first pair in the response is
                         // taken as that file.
-                        KeyValuePair<BoxSync.Core.Primitives.File, BoxSync.Core.Primitives.UploadFileError> pair1 = response1.UploadedFileStatus.First<KeyValuePair<BoxSync.Core.Primitives.File, BoxSync.Core.Primitives.UploadFileError>>();
-                        BoxSync.Core.Primitives.File file = pair1.Key;
+                        BoxSync.Core.Primitives.File file = response.UploadedFileStatus.First().Key;
                         BoxNetMetadataStore.CommitId(entry.Id, file.ID.ToString());
 
                         BoxNetMetadataStore.ResetFlags(file.ID.ToString());
@@ -536,17 +534,15 @@ namespace FenbeRio
 
             try
             {
-                BoxSync.Core.Primitives.UploadFileResponse response1 = null;
-                BoxNetMetadataEntry item2 = this.BoxNetMetadataStore.TryGetRow(entry.Id);
+                BoxSync.Core.Primitives.UploadFileResponse response = null;
+                BoxNetMetadataEntry row = this.BoxNetMetadataStore.TryGetRow(entry.Id);
                 using (Stream stream = File.OpenRead(entry.ClientPath))
                 {
-                    string dirID = item2.DirId;
-                    response1 = boxClient.AddFile(entry.ClientPath, long.Parse(dirID), false, stream);
+                    response = boxClient.AddFile(entry.ClientPath, long.Parse(row.DirId), false, stream);
                 }
-                if (response1.Status == BoxSync.Core.Statuses.UploadFileStatus.Uploaded)
+                if (response.Status == BoxSync.Core.Statuses.UploadFileStatus.Uploaded)
                 {
-                    KeyValuePair<BoxSync.Core.Primitives.File, BoxSync.Core.Primitives.UploadFileError> pair1 = response1.UploadedFileStatus.First<KeyValuePair<BoxSync.Core.Primitives.File, BoxSync.Core.Primitives.UploadFileError>>();
-                    BoxSync.Core.Primitives.File file = pair1.Key;
+                    BoxSync.Core.Primitives.File file = response.UploadedFileStatus.First().Key;
                     BoxNetMetadataStore.CommitId(entry.Id, file.ID.ToString());
                     BoxNetMetadataStore.ResetFlags(file.ID.ToString());
                 }
@@ -574,7 +570,7 @@ namespace FenbeRio
 
             foreach (BoxNetMetadataEntry entry in lfChanges)
             {
-                string folderName = this.BoxNetMetadataStore.GetFileSyncGuid(entry.Id.ToString());
+                string folderName = this.BoxNetMetadataStore.GetFileSyncGuid(entry.Id);
                 if (!string.IsNullOrEmpty(folderName))
                 {
                     // A temp copy's guid folder is in tmp.
@@ -1023,7 +1019,7 @@ namespace FenbeRio
 
         /// <summary>
         /// A new local folder gets a random GUID as its id until insertToSP replaces it with the
-        /// server ID. With no parent folder, the id "0" is used as the parent, the same value
+        /// server ID. With no parent folder, StorageProvider.DefaultFolderId is the parent, the value
         /// GetSyncFolders uses for the top level.
         /// </summary>
         public override void ClientInsertFolder(string folderPath, SyncFolder syncFolder)
@@ -1035,7 +1031,7 @@ namespace FenbeRio
                 if (JoukuuUtility.IsHidden(folderPath))
                     return;
                 BoxNetSyncFolder folder = syncFolder as BoxNetSyncFolder;
-                string parentId = syncFolder == null ? "0" : folder.Id;
+                string parentId = syncFolder == null ? StorageProvider.DefaultFolderId : folder.Id;
                 string id = System.Guid.NewGuid().ToString();
 
                 this.BoxNetMetadataStore.InsertBoxNetEntry(id,
@@ -1144,7 +1140,7 @@ namespace FenbeRio
                         JoukuuUtility.DeleteDirectory(folder);
                         BoxNetMetadataEntry entry = this.BoxNetMetadataStore.TryGetRowWithGuid(folderName);
                         if (entry != null)
-                            this.BoxNetMetadataStore.RemoveGuid(entry.Id.ToString());
+                            this.BoxNetMetadataStore.RemoveGuid(entry.Id);
                     }
                     catch (System.IO.IOException e)
                     {
@@ -1167,8 +1163,7 @@ namespace FenbeRio
                 if (JoukuuUtility.IsHidden(folder))
                     continue;
 
-                System.Guid path = System.Guid.NewGuid();
-                string pid = path.ToString();
+                string pid = System.Guid.NewGuid().ToString();
 
                 this.BoxNetMetadataStore.InsertBoxNetEntry(pid,
                             id,
@@ -1217,8 +1212,7 @@ namespace FenbeRio
                 return true;
             else
             {
-                bool exist = this.BoxNetMetadataStore.ParentExist(id);
-                if (!exist)
+                if (!this.BoxNetMetadataStore.ParentExist(id))
                     return true;
                 else
                 {
@@ -1303,8 +1297,7 @@ namespace FenbeRio
                 }
                 JoukuuUtility.CreateLocalFolder(folder, false);
                 string path = combineChildPath(folder, syncFile.FileName);
-                bool b = DownloadFile(((BoxNetSyncFile)syncFile).Id, path, ((BoxNetSyncFile)syncFile).LastModifiedDateTime) != null;
-                if (b)
+                if (DownloadFile(((BoxNetSyncFile)syncFile).Id, path, syncFile.LastModifiedDateTime) != null)
                 {
                     ClientFileMetadataManager.SetMetadata(path, folderName);
                     this.BoxNetMetadataStore.SetGuid(folderName, ((BoxNetSyncFile)syncFile).Id);
@@ -1316,8 +1309,8 @@ namespace FenbeRio
         public override List<SyncFolder> GetSyncFolders(SyncFolder selectedFolder)
         {
             if (selectedFolder == null)
-                return this.BoxNetMetadataStore.GetLayerSyncFolders("0");
-            return this.BoxNetMetadataStore.GetLayerSyncFolders(((BoxNetSyncFolder)selectedFolder).Id.ToString());
+                return this.BoxNetMetadataStore.GetLayerSyncFolders(StorageProvider.DefaultFolderId);
+            return this.BoxNetMetadataStore.GetLayerSyncFolders(((BoxNetSyncFolder)selectedFolder).Id);
         }
 
         public override List<SyncFile> GetSyncFiles()
@@ -1411,7 +1404,7 @@ namespace FenbeRio
 
             string[] ids = new string[subFolders.Count];
             for (int i = 0; i < subFolders.Count; i++)
-                ids[i] = ((BoxNetSyncFolder)subFolders[i]).Id.ToString();
+                ids[i] = ((BoxNetSyncFolder)subFolders[i]).Id;
             foreach (BoxNetSyncFile dbFile in dbFiles)
             {
                 if (ids.Contains(dbFile.DirId))
@@ -1428,11 +1421,11 @@ namespace FenbeRio
         {
             foreach (BoxNetSyncFolder dbFold in dbFolders)
             {
-                if (dbFold.DirId.ToString() == id)
+                if (dbFold.DirId == id)
                 {
-                    GetFolders(dbFold.Id.ToString(), dbFolders, ref subFolders);
+                    GetFolders(dbFold.Id, dbFolders, ref subFolders);
                 }
-                if (dbFold.Id.ToString() == id)
+                if (dbFold.Id == id)
                 {
                     subFolders.Add(dbFold);
                 }

@@ -96,11 +96,7 @@ namespace FenbeRio
 
             // Returns the first cached row with this exact name, as of the last load. Later
             // database writes are not reflected here.
-            DropBoxMetadataEntry entry = oldMetadataList.Find((DropBoxMetadataEntry x) => { return x.RelativeName == relativeName; });
-            if (entry != null)
-                return entry;
-            else
-                return null;
+            return oldMetadataList.Find((DropBoxMetadataEntry x) => { return x.RelativeName == relativeName; });
         }
 
         /// <summary>
@@ -220,7 +216,7 @@ namespace FenbeRio
             updateCommand.Parameters.Add("@relativeName", oldRelativeName);
             // Keeps the earliest original name across repeated renames. For A to B then B to C,
             // OriRelativeName stays A, so the server item can still be found under its old path.
-            updateCommand.Parameters.Add("@oriRelativeName", oriRelativePath!=null? oriRelativePath.ToString():oldRelativeName);            
+            updateCommand.Parameters.Add("@oriRelativeName", oriRelativePath!=null? oriRelativePath:oldRelativeName);            
             updateCommand.Parameters.Add("@isChanged", true);
             updateCommand.Parameters.Add("@isRenamed", true);
 
@@ -511,8 +507,7 @@ namespace FenbeRio
             queryCommand.Parameters.Add("@guid", guid);
             queryCommand.Connection = localMetadataConnection;
             
-            SqlCeDataReader reader = null;
-            reader = queryCommand.ExecuteReader();
+            SqlCeDataReader reader = queryCommand.ExecuteReader();
 
             if (reader != null)
             {

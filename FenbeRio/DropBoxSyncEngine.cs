@@ -516,9 +516,9 @@ namespace FenbeRio
 
                 JoukuuUtility.CreateLocalFolder(localPath, false);
                 localPath = Path.Combine(localPath, syncFile.FileName);
-                service.DownloadFile(((DropBoxSyncFile)syncFile).FilePath, Path.GetDirectoryName(localPath));
+                service.DownloadFile(syncFile.FilePath, Path.GetDirectoryName(localPath));
                 // Records the guid against the file so later syncs and opens find the same folder.
-                DropBoxMetadataStore.SetGuid(guid, ((DropBoxSyncFile)syncFile).FilePath);
+                DropBoxMetadataStore.SetGuid(guid, syncFile.FilePath);
 
                 ClientFileMetadataManager.SetMetadata(localPath, guid);
             }
@@ -971,10 +971,9 @@ namespace FenbeRio
                     var file = isFileUpdated(dir);
                     if (file != null)
                     {
-                        string relativeName;
                         // The guid is the name of the folder holding the file, such as
                         // storagePath/<guid>/report.doc.
-                        relativeName = DropBoxMetadataStore.GetRelativeNameByGuid(Path.GetFileName(Path.GetDirectoryName(file.FullName)));
+                        string relativeName = DropBoxMetadataStore.GetRelativeNameByGuid(Path.GetFileName(Path.GetDirectoryName(file.FullName)));
                         if (relativeName != null)
                         {
                             var entry = DropBoxMetadataStore.TryGetRow(relativeName);
@@ -992,8 +991,7 @@ namespace FenbeRio
                 var file = isFileUpdated(subdir);
                 if (file != null)
                 {
-                    string relativeName;
-                    relativeName = DropBoxMetadataStore.GetRelativeNameByGuid(Path.GetFileName(Path.GetDirectoryName(file.FullName)));
+                    string relativeName = DropBoxMetadataStore.GetRelativeNameByGuid(Path.GetFileName(Path.GetDirectoryName(file.FullName)));
                     if (relativeName != null)
                     {
                         var entry = DropBoxMetadataStore.TryGetRow(relativeName);

@@ -52,7 +52,6 @@ namespace FenbeRio
             this.IsShared = isShared;
             this.GuidFolder = guidFolder;
             this.SetType(type);
-            this.Categories = categories;
         }
 
         #region "public event PropertyChangedEventHandler PropertyChanged"
