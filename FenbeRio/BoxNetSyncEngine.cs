@@ -73,7 +73,7 @@ namespace FenbeRio
                 new DoWorkEventHandler(executeChangesBgWorker_DoWork);
             executeChangesBgWorker.RunWorkerCompleted +=
                 new RunWorkerCompletedEventHandler(executeChangesBgWorker_RunWorkerCompleted);
-            // ProgressChanged goes to the overload that raises SyncCompleted. Each ReportProgress
+            // ProgressChanged goes to the handler that raises SyncCompleted. Each ReportProgress
             // from insertToSP therefore reaches listeners early, carrying the UploadedSignal as
             // UserState.
             executeChangesBgWorker.ProgressChanged +=
